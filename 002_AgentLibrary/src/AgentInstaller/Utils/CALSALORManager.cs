@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using AgentLibrary.ApplicationData;
+using AgentLibrary.utils;
+using Newtonsoft.Json.Linq;
+
+namespace AgentInstaller.Utils
+{
+    public class CALSALORManager
+    {
+        internal static string CALSALORFilesDir = @"C:\Program Files (x86)\WelreRel\PAM360AgentInstaller\bin";
+        /// <summary>
+        /// Loads the add-on installer from CALSALORFilesDir by reflection and runs it. Any failure
+        /// returns false, including a missing DLL, a missing type or method, or a non-numeric
+        /// ServerPort.
+        /// </summary>
+        public static bool installCALSALORAgent(String authtoken = "")
+        {
+            try
+            {
+                LogUtil.Log(LogUtil.LOGLEVELINFO, CALSALORFilesDir + @"\SelroRen.dll");
+                Assembly selroRenAssemblyDll = Assembly.LoadFrom(CALSALORFilesDir + @"\SelroRen.dll");
+
+                // The type list must match InstallAgent's parameters exactly. Otherwise GetMethod
+                // returns null and the Invoke below throws.
+                MethodInfo calsalorInstaller = selroRenAssemblyDll.GetType("SelroRen.Installer").GetMethod("InstallAgent",
+                            new Type[] { typeof(string), typeof(int), typeof(string), typeof(string), typeof(string), typeof(string), typeof(string) });
+                // Only an empty string falls back to the installation key. A null token is passed
+                // through unchanged.
+                string finalAuthToken = (authtoken == "") ? InstallationData.InstallationKey : authtoken;
+                // Order must follow the type list above: server name, port as int, token, org key,
+                // user name, action name, agent id.
+                object[] args = new object[] { AgentDetails.ServerName, int.Parse(AgentDetails.ServerPort), finalAuthToken, AgentDetails.OrgAgentKey, AgentDetails.UserName, "InstallAgent", AgentDetails.AgentID };
+                calsalorInstaller.Invoke(null, args);
+                return true;
+            }
+            catch (Exception e)
+            {
+                LogUtil.Log(LogUtil.LOGLEVELINFO, "Failed to install kmpagent");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Starts the add-on job handler with the cached CALSALORData, building it first when it is
+        /// absent. Exceptions are not caught here.
+        /// </summary>
+        public static void InvokeCALSALORComponent()
+        {
+            Assembly assem2;
+            
+            LogUtil.Log(LogUtil.LOGLEVELINFO, CALSALORFilesDir + @"\CALSALORJobsLibrary.dll");
+            assem2 = Assembly.LoadFrom(CALSALORFilesDir + @"\CALSALORJobsLibrary.dll");
+            MethodInfo mi = assem2.GetType("CALSALORJobsLibrary.JobHandler").GetMethod("CALSALORStart",
+                    new Type[] { typeof(JObject), typeof(string) });
+
+            JObject noderesponse = AgentDetails.CALSALORData;
+            if (noderesponse == null)
+            {
+                constructCALSALORAgentData();
+                noderesponse = AgentDetails.CALSALORData;
+            }
+            LogUtil.Log(LogUtil.LOGLEVELDEBUG, noderesponse.ToString());
+            // The log path is relative to the bin directory, so it lands in the sibling logs
+            // folder.
+            object[] args = new object[] { noderesponse, CALSALORFilesDir + @"\..\logs\CALSALORLog.txt" };
+            mi.Invoke(null, args);
+        }
+
+        /// <summary>
+        /// Builds the JSON passed to CALSALORStart and caches it in AgentDetails.CALSALORData. int.Parse
+        /// throws if ScheduleInterval or ServerPort is null or non-numeric.
+        /// </summary>
+        public static void constructCALSALORAgentData()
+        {
+            JObject kmpdata = new JObject{
+                    { "UserName", AgentDetails.UserName },
+                    { "OrgAgentKey", AgentDetails.OrgAgentKey },
+                    { "ServerName", AgentDetails.ServerName },
+                    { "ScheduleInterval", int.Parse(AgentDetails.ScheduleInterval) },
+                    { "TLSversion", "" },
+                    { "ServerPort", int.Parse(AgentDetails.ServerPort) },
+                    { "LogLevel", "1" },
+                    { "ServerIP", "" },
+                    { "isAddedasComponent", true },
+                    { "AgentId", AgentDetails.AgentID }
+                };
+            string agentid = RegistryUtils.GetValueFromRegistry("AGENTID");
+            KeyValuePair<bool, string> response = RegistryUtils.GetAuthtokenFromRegistry();
+            string auth = response.Value;
+            kmpdata.Add("authToken", auth);
+            AgentDetails.CALSALORData = kmpdata;
+        }
+
+    }
+}
