@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.NetworkInformation;
 using System.Security.AccessControl;
+using AgentLibrary.utils;
 
 
 namespace CALSALORJobsLibrary
@@ -125,7 +126,7 @@ namespace CALSALORJobsLibrary
             // The stored token is decrypted only when none came from the JSON.
             if(Config.authToken=="")
             {
-                Config.authToken = SecurityUtil.DecryptandFetchData();
+                Config.authToken = RegistryUtils.GetAuthtokenFromRegistry().Value;
             }
 
             string hostname = GetFQDN();
@@ -232,7 +233,7 @@ namespace CALSALORJobsLibrary
             {
                 if(String.IsNullOrEmpty(caName))
                 {
-                caName=RegistryHandler.getCAServerName();
+                caName=RegistryUtils.getCAServerName();
                 caServername=System.Environment.MachineName;
                 }
                 else
@@ -378,7 +379,7 @@ namespace CALSALORJobsLibrary
                 else{
                     // The registry is consulted only when the JSON has no CalsalorAgentId. A blank or
                     // whitespace-only registry value leaves calsalorAgentId unchanged.
-                    string kmpagentid=RegistryHandler.GetValueFromRegistry("KMPAGENTID");
+                    string kmpagentid=RegistryUtils.GetValueFromRegistry("KMPAGENTID");
                     if (!string.IsNullOrWhiteSpace(kmpagentid))
                     {
                         Config.calsalorAgentId = kmpagentid;

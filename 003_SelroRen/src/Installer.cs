@@ -8,6 +8,7 @@ using Microsoft.Win32;
 using System.Net;
 using Newtonsoft.Json;
 using System.Management;
+using AgentLibrary.utils;
 
 namespace SelroRen
 {
@@ -61,7 +62,7 @@ namespace SelroRen
         public static string InstallAgent(string servername, int serverport, string installkey, string orgAgenyKey, string username, string installType, string AgentId)
         {
             string machinename = GetFQDN();
-            string caName = RegistryHandler.getCAServerName();
+            string caName = RegistryUtils.getCAServerName();
             string agentPath = AppDomain.CurrentDomain.BaseDirectory;
             string machineUuid = GetMachineUuid();
 
@@ -209,7 +210,7 @@ namespace SelroRen
             Config.calsalorAgentId = calsalorAgentId;
             // The registry and Config are updated before the file. A failed file write is only
             // logged and leaves those two already changed.
-            RegistryHandler.AddValueToRegistry("KMPAGENTID", calsalorAgentId);
+            RegistryUtils.AddValueToRegistry("KMPAGENTID", calsalorAgentId);
 
             try
             {

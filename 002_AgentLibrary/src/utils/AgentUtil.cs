@@ -8,8 +8,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Web;
-using AgentLibrary.communication;
-using AgentLibrary.communication.endpoints;
 using AgentLibrary.ApplicationData;
 using Newtonsoft.Json.Linq;
 

@@ -238,7 +238,7 @@ namespace AgentLibrary.utils
                 RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
                 if (serverDetailsKey != null)
                 {
-                    bool output = (bool)serverDetailsKey.GetValue(registryKey);
+                    bool output = Convert.ToBoolean(serverDetailsKey.GetValue(registryKey));
                     if(changeStatus)
                         serverDetailsKey.SetValue(registryKey, true);
                     return !output;
@@ -415,6 +415,59 @@ namespace AgentLibrary.utils
             return null;
         }
 
+
+        /// <summary>
+        /// Writes one string value on the agent's key, creating the key when it is missing. Failures
+        /// are logged and swallowed.
+        /// </summary>
+        public static void AddValueToRegistry(string name, string value)
+        {
+            try
+            {
+                RegistryKey serverDetailsKey;
+                String registryPath = "";
+                if (AppData.RegistryPath.Contains("\\"))
+                {
+                    registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
+                }
+                serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                if (serverDetailsKey == null)
+                {
+                    serverDetailsKey = Registry.ClassesRoot.CreateSubKey(String.Format("{0}", registryPath));
+                }
+                if (serverDetailsKey != null)
+                {
+                    serverDetailsKey.SetValue(name, value);
+                    serverDetailsKey.Close();
+                }
+            }
+            catch (Exception e)
+            {
+                LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("An exception occurred while AddValueToRegistry : {0}.", e.Message));
+                LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("StackTrace : {0}.", e.StackTrace));
+            }
+        }
+
+        /// <summary>
+        /// Name of this machine's certificate authority: the Active value of the CertSvc
+        /// configuration key. Empty when the machine holds no certificate authority.
+        /// </summary>
+        public static string getCAServerName()
+        {
+            try
+            {
+                object value = GetValueFromRegistry(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Services\CertSvc\Configuration", "Active");
+                if (value != null)
+                {
+                    return value.ToString();
+                }
+            }
+            catch (Exception e)
+            {
+                LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("An exception occurred while getCAServerName : {0}.", e.ToString()));
+            }
+            return "";
+        }
 
         /// <summary>
         /// A missing key or value gives a boxed 0, not null, so callers cannot tell it apart from a

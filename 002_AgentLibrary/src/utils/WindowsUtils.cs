@@ -972,6 +972,7 @@ namespace AgentLibrary.utils
             {
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Execption in ExecuteCommand" + exp.Message);
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, "Execption in ExecuteCommand" + exp.StackTrace);
+                errmsg = exp.Message;
             }
             errmsg = AgentUtil.getParsedMessage(errmsg);
             return errmsg;

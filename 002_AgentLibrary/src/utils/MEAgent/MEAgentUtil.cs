@@ -279,7 +279,7 @@ namespace AgentLibrary.utils.MEAgent
             try
             {
                 fs = new FileStream(installerExeDir, FileMode.Open, FileAccess.Read);
-                LogUtil.Log(LogUtil.LOGLEVELDEBUG, "GetJsonFromPEHeader : Installer exe file ==> {0}\n", installerExeDir);
+                LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("GetJsonFromPEHeader : Installer exe file ==> {0}\n", installerExeDir));
                 // A file shorter than 8192 bytes makes this seek throw IOException. That exception
                 // is caught, so the result is an empty string.
                 fs.Seek(-8192, SeekOrigin.End);
@@ -299,7 +299,7 @@ namespace AgentLibrary.utils.MEAgent
                 // Only IOException is caught. A missing file raises FileNotFoundException, which
                 // is an IOException, so it yields an empty string. Other exceptions reach the
                 // caller.
-                LogUtil.Log(LogUtil.LOGLEVELINFO, "GetJsonFromPEHeader : Unable to open file. {0}\n", ex.Message);
+                LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("GetJsonFromPEHeader : Unable to open file. {0}\n", ex.Message));
             }
             finally
             {
