@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using AgentLibrary.ApplicationData;
 using AgentLibrary.utils;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -22,7 +23,7 @@ namespace AgentTests
     /// </summary>
     public class StandIn : IDisposable
     {
-        public static readonly string RepoRoot = FindRepoRoot();
+        public static string RepoRoot => FindRepoRoot();
         public static int Port;
         public static string LogPath;
         public static string ListenersDir;
@@ -49,9 +50,13 @@ namespace AgentTests
             }
         }
 
+        /// <summary>
+        /// Stops the stand-in and removes the agent's registry key that the tests wrote.
+        /// </summary>
         public void Dispose()
         {
             server.Kill();
+            Registry.ClassesRoot.DeleteSubKeyTree(AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf('\\') + 1), false);
         }
 
         private static bool Answers()
