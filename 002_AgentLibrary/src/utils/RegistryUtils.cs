@@ -12,7 +12,7 @@ using System.Xml;
 namespace AgentLibrary.utils
 {
     /// <summary>
-    /// Every member except the two-argument and three-argument GetValueFromRegistry overloads works
+    /// Every member except getCAServerName and the two-argument and three-argument GetValueFromRegistry overloads works
     /// on one key: AppData.RegistryPath under HKEY_CLASSES_ROOT with the hive prefix removed.
     /// AGENT_VALUE1 holds the AES key bytes, and AGENT_VALUE2 holds the token encrypted with them.
     /// </summary>
