@@ -16,8 +16,7 @@ namespace PmpSdk.Enumerators
 {
     public enum HttpRequestMethod
     {
-        POST,
-        GET
+        POST
     }
 }
 
