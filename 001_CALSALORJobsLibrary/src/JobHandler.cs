@@ -294,7 +294,7 @@ namespace CALSALORJobsLibrary
             // on each cleanup. A new runtime dependency must be added here or it is removed after
             // the next job. Matching is exact and case-sensitive, and subdirectories are never
             // touched.
-            string[] filesToKeep = { "Agent.dll", "agentDependency_x64.dll", "CertStoreUtils.dll", "agentDependency_x86.dll", "Installer.exe", "CALSALORData.json", "CALSALORJobsLibrary.dll", "SelroRen.dll", "Newtonsoft.Json.dll", "ONPREMKMPAGENT.exe","installlog.txt","servicelog.txt","CALSALORAgentmetadata.txt","CALSALORAgentInstaller.log","0Agent.exe", "AgentInstaller.exe","AgentLibrary.dll", "agentregister.dll", "CertStoreUtils.dll", "CALSALORJobsLibrary.dll", "SelroRen.dll", "Newtonsoft.Json.dll", "osqueryd.exe", "PAM360AgentService.exe", "PAM360SDK.dll", "PAM360SSPE.exe","System.CodeDom.dll" };
+            string[] filesToKeep = { "Agent.dll", "agentDependency_x64.dll", "CertStoreUtils.dll", "agentDependency_x86.dll", "Installer.exe", "CALSALORData.json", "CALSALORJobsLibrary.dll", "SelroRen.dll", "Newtonsoft.Json.dll", "ONPREMKMPAGENT.exe","installlog.txt","servicelog.txt","CALSALORAgentmetadata.txt","CALSALORAgentInstaller.log","0Agent.exe", "AgentInstaller.exe","AgentLibrary.dll", "agentregister.dll", "CertStoreUtils.dll", "CALSALORJobsLibrary.dll", "SelroRen.dll", "Newtonsoft.Json.dll", "osqueryd.exe", "PAM360AgentService.exe", "PAM360SDK.dll", "PAM360SSPE.exe","System.CodeDom.dll", "System.Data.SQLite.dll", "System.Data.SQLite.dll.config", "Microsoft.Web.Administration.dll" };
 
 
             // A file that cannot be deleted is logged and skipped, so one locked file does not

@@ -140,7 +140,7 @@ namespace AgentTests
             }
         }
 
-        private static void InvokeComponentInOwnFolder(string token)
+        private static string InvokeComponentInOwnFolder(string token)
         {
             string folder = Path.Combine(StandIn.NewFolder(), "bin");
             Directory.CreateDirectory(folder);
@@ -158,6 +158,7 @@ namespace AgentTests
             {
                 AppDomain.Unload(domain);
             }
+            return folder;
         }
 
         [Fact]
@@ -167,10 +168,14 @@ namespace AgentTests
             string token = (string)StandIn.Register()["AUTHTOKEN"];
             StandIn.Queue(new { componentJobs = new[] { new { jobId = "list-1", jobName = "ListIISSites" } } });
 
-            InvokeComponentInOwnFolder(token);
+            string folder = InvokeComponentInOwnFolder(token);
 
             JToken upload = StandIn.State()["uploads"].Single(entry => (string)entry["jobId"] == "list-1");
             Assert.Equal("0\tDefault Web Site\thttp\t*:80:\t\tNO_CERT_FOUND\n", ((string)upload["content"]).Replace("\r", "").TrimEnd() + "\n");
+            foreach (string dependency in new[] { "System.Data.SQLite.dll", "System.Data.SQLite.dll.config", "Microsoft.Web.Administration.dll" })
+            {
+                Assert.True(File.Exists(Path.Combine(folder, dependency)), dependency);
+            }
         }
 
         [Fact]
