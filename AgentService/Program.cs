@@ -37,6 +37,8 @@ namespace AgentService
                     JobHandler.CALSALORStart((JObject)data["meagent"]["configuration"]);
                     break;
                 case "elevate":
+                    RegistryUtils.GetInstallationPathinRegistry();
+                    AgentUtil.LoadAgentConf();
                     Console.WriteLine(ElevateTrayUtil.ElevateUserJob(args[1]));
                     break;
                 default:
