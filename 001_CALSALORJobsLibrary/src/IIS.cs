@@ -25,7 +25,7 @@ namespace CALSALORJobsLibrary
             string finalOp = "";
             try
             {
-                ServerManager serverManager = new ServerManager();
+                using ServerManager serverManager = new ServerManager();
                 Site site = serverManager.Sites[siteName];
                 if (site == null)
                 {
@@ -39,8 +39,9 @@ namespace CALSALORJobsLibrary
             }
             catch (Exception e)
             {
-                // After a failure finalOp stays empty, so a blank line is still appended below.
+                // After a failure the error text is the report, as in ListIISSites.
                 Log.InfoLogMessage("Error in connecting site" + e);
+                finalOp = "IIS server cannot be connected: Error:" + e;
             }
             // The report is always appended, and the file is created if it does not exist.
             using (StreamWriter output = new StreamWriter(filePath, true))
@@ -60,11 +61,10 @@ namespace CALSALORJobsLibrary
         public string ListIISSites(string command, string machineName, string filePath)
         {
             machineName = machineName.Length < 2 ? Environment.MachineName : machineName;
-            ServerManager serverManager = null;
             string finalOp = "";
             try
             {
-                serverManager = new ServerManager();
+                using ServerManager serverManager = new ServerManager();
                 Log.InfoLogMessage("Server Connected Successfully and count of sites is: " + serverManager.Sites.Count.ToString());
                 foreach (Site site in serverManager.Sites)
                 {
@@ -110,9 +110,8 @@ namespace CALSALORJobsLibrary
                     // This part ends with a tab and the next one starts with a tab, so an empty
                     // column sits before the friendly name.
                     op += "\t" + binding.CertificateStoreName + "\\" + thumbprint + "\t";
-                    // A store failure here propagates out of listBinding. ListNameBasedIISSites
-                    // then writes an empty line, and ListIISSites replaces the whole report with
-                    // the error.
+                    // A store failure here propagates out of listBinding, and both listings then
+                    // replace the whole report with the error.
                     var cert = getCertificateHashFromStore(machineName, binding.CertificateStoreName, thumbprint);
                     string friendlyName = cert != null ? new X509Certificate2(cert).FriendlyName : "NO_CERT_FOUND";
                     op += "\t" + friendlyName;
@@ -210,9 +209,8 @@ namespace CALSALORJobsLibrary
             // added and restarted, -1 add failed, 3 replaced and restarted, 4 replaced (no restart
             // or restart failed), -4 replace failed.
             machineName = "".Equals(machineName) ? Environment.MachineName : machineName;
-            ServerManager serverManager = null;
             bool isSNIBinding = false;
-            serverManager = new ServerManager();
+            using ServerManager serverManager = new ServerManager();
             Site site = serverManager.Sites[siteName];
             // A null lookup result (no match or several matches) makes this throw before any
             // binding is touched, so the site stays unchanged.

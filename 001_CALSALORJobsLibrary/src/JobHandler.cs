@@ -96,8 +96,8 @@ namespace CALSALORJobsLibrary
                 int count = 0; 
                 string registeredServerName = doPingCheck(Config.servername,Config.serverip);
                 // The name is tried first, then the IP. The agent makes one initial attempt and up
-                // to 5 retries, each followed by a 60 s wait: 6 pings and about 5 minutes before
-                // the process exits.
+                // to 5 retries, each after a 60 s wait: 6 pings and about 5 minutes before the
+                // process exits.
                 while (registeredServerName == null)
                 {
                     count += 1;
@@ -110,8 +110,8 @@ namespace CALSALORJobsLibrary
                         Environment.Exit(0);
                     }
                     Log.LogMessage("ATTEMPT:" + count + " RETRYING CONNECTION AFTER 1Min", false);
-                    registeredServerName = doPingCheck(Config.servername,Config.serverip);
                     Thread.Sleep(60*1000);
+                    registeredServerName = doPingCheck(Config.servername,Config.serverip);
                 }
 
                 Log.LogMessage("Server successfully connected with:" + registeredServerName,false);
@@ -196,9 +196,9 @@ namespace CALSALORJobsLibrary
 
             string response = webRequest.CallRequest(url, httpmethod, postparams, null, null,
                  new CookieContainer(),true);
-            // "No_Jobs" or a blank response means there is nothing to run. Cleanup still runs
-            // either way.
-            if (response.Trim().Equals("No_Jobs")||response.Trim().Equals(""))
+            // No response, "No_Jobs" or a blank response means there is nothing to run. Cleanup
+            // still runs either way.
+            if (response == null || response.Trim().Equals("No_Jobs")||response.Trim().Equals(""))
             {
                 Log.DebugLogMessage("NO JOBS");
                 
@@ -231,7 +231,7 @@ namespace CALSALORJobsLibrary
             // empty strings for both.
             if(jobName.Equals("MSCASSLDiscovery") || jobName.Equals("MSCASigning"))
             {
-                if(String.IsNullOrEmpty(caName))
+                if(String.IsNullOrEmpty((string)jsonObject.caName))
                 {
                 caName=RegistryUtils.getCAServerName();
                 caServername=System.Environment.MachineName;
@@ -394,6 +394,7 @@ namespace CALSALORJobsLibrary
             {
 
                 Log.LogMessage("Error reading or parsing JSON: "+e.Message,true);
+                throw;
             }
         }
 

@@ -14,7 +14,7 @@ using Newtonsoft.Json;
 
 namespace Microsoft.Web.Administration
 {
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         private class ConfigFile
         {
@@ -42,6 +42,13 @@ namespace Microsoft.Web.Administration
         public void CommitChanges()
         {
             File.WriteAllText(ConfigPath(), JsonConvert.SerializeObject(config, Formatting.Indented));
+        }
+
+        /// <summary>
+        /// Nothing stays open between calls: the file is read when constructed and written on commit.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         private static string ConfigPath()
