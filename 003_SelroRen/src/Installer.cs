@@ -163,10 +163,10 @@ namespace SelroRen
             }
             catch (Exception ex)
             {
-                // A parse failure is only printed. Fields assigned before the failure keep their
-                // new values, the rest keep their old ones, and loadConfiguration still logs
-                // success.
+                // A parse failure is printed and passed on, so loadConfiguration fails with it.
+                // Fields assigned before the failure keep their new values.
                 Console.WriteLine("Error reading or parsing JSON: " + ex.Message + "- " + ex.StackTrace);
+                throw;
             }
         }
 
