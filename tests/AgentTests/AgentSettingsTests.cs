@@ -122,13 +122,13 @@ namespace AgentTests
         public void ConfigurationIsReadFromTheInstallerTail()
         {
             string installer = Path.Combine(StandIn.NewFolder(), "installer.exe");
-            File.WriteAllText(installer, new string('\0', 9000) + new string(' ', 100) + "{\"meagent\":{\"configuration\":{\"ServerName\":\"host.example\",\"ServerPort\":\"8443\"}}}\n");
+            File.WriteAllText(installer, new string('\0', 9000) + new string(' ', 100) + "{\"meagent\":{\"configuration\":{\"ServerName\":\"host.example\",\"ServerPort\":\"8443\",\"ServerUrl\":\"https://host.example:8443\"}}}\n");
             string shortFile = Path.Combine(StandIn.NewFolder(), "short.exe");
             File.WriteAllText(shortFile, "{\"meagent\":{}}");
 
             string json = MEAgentUtil.GetConfFromPEHeader(installer);
 
-            Assert.Equal("ServerName=host.example\nServerPort=8443\n", MEAgentUtil.ParseConfFromPEHeader(json));
+            Assert.Equal("ServerName=host.example\nServerPort=8443\nServerUrl=https://host.example:8443\n", MEAgentUtil.ParseConfFromPEHeader(json));
             Assert.Equal("", MEAgentUtil.GetConfFromPEHeader(shortFile));
             Assert.Equal("", MEAgentUtil.ParseConfFromPEHeader("not json"));
         }

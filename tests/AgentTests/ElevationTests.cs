@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Text;
 using AgentLibrary.ApplicationData;
@@ -56,6 +57,34 @@ namespace AgentTests
 
             JToken report = StandIn.State()["jobStatuses"].Single(entry => entry.ToString().Contains("completeElevateJob") && entry.ToString().Contains("elevated" + AgentDetails.AgentID));
             Assert.Equal(1, (int)report.SelectToken("..NoGroupElevate"));
+        }
+
+        [Fact]
+        public void ElevationThatAddsNoGroupIsNotAnnounced()
+        {
+            string token = RegisterWithStoredToken();
+            AgentDetails.ElevateGroups = new[] { "Administrators" };
+            string account = "host\\failed" + AgentDetails.AgentID;
+            StandIn.Queue(new { jobs = new[] { new { operation = "ELEVATE", loginName = account, disassociationTime = "30" } } });
+            using (NamedPipeServerStream tray = new NamedPipeServerStream("PAM360ElevateNotifyPipe@" + account, PipeDirection.In))
+            {
+                IAsyncResult notified = tray.BeginWaitForConnection(null, null);
+
+                WindowsUtils.ProcessJobString(AgentDetails.AgentID, ServerUtilsWithJSONResponse.FetchJobs(token, AgentDetails.AgentID), token);
+
+                Assert.False(notified.AsyncWaitHandle.WaitOne(500));
+            }
+            JToken report = StandIn.State()["jobStatuses"].Single(entry => entry.ToString().Contains("completeElevateJob") && entry.ToString().Contains("failed" + AgentDetails.AgentID));
+            Assert.Contains("Administrators", report.SelectToken("..ErrorGrps").ToString());
+        }
+
+        [Fact]
+        public void ElevationThatCannotBeRecordedFails()
+        {
+            StandIn.SetUpAgent();
+            Directory.CreateDirectory(AppData.AgentDBPath);
+
+            Assert.ThrowsAny<Exception>(() => SqlLiteUtil.insertDelegateDetails("host\\user", "Administrators", 1));
         }
 
         [Fact]

@@ -77,6 +77,11 @@ namespace AgentTests
             Assert.Equal("15", AgentDetails.ScheduleInterval);
             Assert.NotNull(Recorded("statuses", entry => entry.ToString().Contains("CompleteReloadConfJob") && entry.ToString().Contains("77")));
             Assert.Equal("NO_JOBS", ServerUtils.FetchJobString(token));
+
+            StandIn.Queue(new { servletJobs = new[] { "GARBAGE", "RELOADAGENTCONF#___#78#___#x" } });
+            WindowsUtils.ProcessJobString(ServerUtils.FetchJobString(token), token);
+            Assert.Equal("RELOADAGENTCONF#___#78#___#x", ServerUtils.FetchJobString(token));
+            WindowsUtils.ProcessJobString(ServerUtils.FetchJobString("not-issued"), "not-issued");
         }
 
         private static PMPResponse FetchQueuedJobs(string token, params object[] jobs)
@@ -93,6 +98,7 @@ namespace AgentTests
             Features.isZTEnabled = true;
             PMPResponse jobs = FetchQueuedJobs(token,
                 new { operation = "UPDATE_CONFIGURATION", operationId = "op-1", configuration = new { jobScheduleInterval = "30", accountDiscoveryScheduleInterval = "12", sslCertificateEnabled = "true" } },
+                new { operation = "UPDATE_CONFIGURATION", operationId = "op-1b", configuration = new { jobScheduleInterval = "30" } },
                 new { operation = "UPDATE_MODULE", operationId = "op-2", changedModule = new { isSspeEnabled = false } },
                 new { operation = "batchProcessing", batchNumber = "two", totalBatchCount = "5", AGENT_BATCH_VERSION = "1" });
 
@@ -102,6 +108,7 @@ namespace AgentTests
             string conf = File.ReadAllText(AppData.AgentConfFilePath);
             Assert.Contains("ScheduleInterval=30", conf);
             Assert.Contains("userAddScheduleInterval=12", conf);
+            Assert.Contains("TrustedCertificate=yes", conf);
             Assert.Contains("batchNumber=-1", conf);
             Assert.False(Features.isSSPEEnabled);
             Assert.Equal("False", RegistryUtils.GetObjectFromRegistry("ISSSPEENABLED").ToString());

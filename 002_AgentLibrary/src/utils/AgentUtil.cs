@@ -21,8 +21,8 @@ namespace AgentLibrary.utils
         /// <summary>
         /// Reads key=value lines from agent.conf into AgentDetails. Lines without '=' and unknown
         /// keys are skipped, and a repeated key overwrites the earlier value. Any exception stops
-        /// loading at that line. Keys applied before it stay applied, and the failure is logged as
-        /// a missing file.
+        /// loading at that line. Keys applied before it stay applied, and the failure is logged with
+        /// its cause.
         /// </summary>
         public static void LoadAgentConf()
         {
@@ -163,9 +163,9 @@ namespace AgentLibrary.utils
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
-                AgentLibrary.utils.LogUtil.Log(AgentLibrary.utils.LogUtil.LOGLEVELINFO, string.Format("The agent.conf file is missing at {0}.", AppData.AgentConfFilePath));
+                AgentLibrary.utils.LogUtil.Log(AgentLibrary.utils.LogUtil.LOGLEVELINFO, string.Format("The agent.conf file at {0} could not be loaded: {1}", AppData.AgentConfFilePath, e.Message));
             }
         }
 

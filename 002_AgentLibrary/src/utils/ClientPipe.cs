@@ -43,11 +43,14 @@ namespace AgentLibrary.utils
 
         public async Task<string> RequestAsync(string path, string body, int timeoutMilliseconds = 110000)
         {
-            if (!IsConnected())
+            lock (_pipeStream)
             {
-                _pipeStream.Connect(timeoutMilliseconds);
-                EnsureStreams();
-                _ = Task.Run(() => ReadLoopAsync(_cts.Token));
+                if (!IsConnected())
+                {
+                    _pipeStream.Connect(timeoutMilliseconds);
+                    EnsureStreams();
+                    _ = Task.Run(() => ReadLoopAsync(_cts.Token));
+                }
             }
             if (!IsConnected())
             {

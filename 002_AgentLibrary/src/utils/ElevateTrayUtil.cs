@@ -245,14 +245,15 @@ namespace AgentLibrary.utils
 
                             growthFactor[0] = 1;
 
+                            // This is recorded before the add, so a membership that cannot be
+                            // recorded, and so never removed, is not added. An add that fails
+                            // after it leaves a row whose removal the audit reports as failed.
+                            SqlLiteUtil.insertDelegateDetails(accountName, groupName, auditDelegateTime);
+
                             HostMachineDirectory.Invoke("Add", new object[] { userValue });
                             HostMachineDirectory.CommitChanges();
 
                             result[0].Add(groupName);
-
-                            // This is recorded only after CommitChanges succeeds, so each stored
-                            // row stands for a membership this agent added and must later remove.
-                            SqlLiteUtil.insertDelegateDetails(accountName, groupName, auditDelegateTime);
                         }
                     }
                     catch (Exception e)
@@ -284,7 +285,10 @@ namespace AgentLibrary.utils
                 }
             }
 
-            SendNotification(accountName, "User account privilege elevated successfully. Sign out and sign in for the changes to take effect.");
+            if (result[0].Count > 0)
+            {
+                SendNotification(accountName, "User account privilege elevated successfully. Sign out and sign in for the changes to take effect.");
+            }
             return result;
         }
 
@@ -394,7 +398,7 @@ namespace AgentLibrary.utils
         {
             var userAccount = WindowsIdentity.GetCurrent().Name; // returns "domain\user"
             if (!userAccount.Contains("\\"))
-                userAccount = System.Environment.MachineName + userAccount;
+                userAccount = System.Environment.MachineName + "\\" + userAccount;
             return userAccount.ToLower();
         }
     }

@@ -293,6 +293,7 @@ namespace AgentLibrary.utils
                 {
                     serverDetailsKey.SetValue("path", AppData.InstallationData.InstallationPath);
                 }
+                serverDetailsKey?.Close();
             }
             catch(Exception e)
             {
@@ -314,7 +315,7 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                using RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
                 if (serverDetailsKey != null && serverDetailsKey.GetValue("path") != null)
                 {
                     AppData.InstallationData.InstallationPath = (string)serverDetailsKey.GetValue("path");
@@ -401,7 +402,7 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                using RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
 
                 if (serverDetailsKey != null)
                 {
@@ -548,7 +549,7 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                using RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
 
                 if (serverDetailsKey != null)
                 {

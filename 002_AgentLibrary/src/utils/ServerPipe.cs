@@ -44,7 +44,7 @@ namespace AgentLibrary.utils
                     await pipeStream.WaitForConnectionAsync(token).ConfigureAwait(false);
                     _ = Task.Run(() => HandleClientAsync(pipeStream), token);
                 }
-                catch (OperationCanceledException) { break; }
+                catch (OperationCanceledException) { pipeStream?.Dispose(); break; }
                 catch (Exception ex)
                 {
                     LogUtil.Log(LogUtil.LOGLEVELINFO, "[ServerPipe] Listen loop error: " + ex.Message);
@@ -162,7 +162,7 @@ namespace AgentLibrary.utils
                 Body = new JObject
                 {
                     { "status", responseStatus },
-                    { "message", responseMessage },
+                    { "message", responseStatus ? "" : responseMessage },
                     { "data", responseData }
                 }.ToString()
             };

@@ -271,6 +271,7 @@ namespace AgentLibrary.utils
                         username, groupname, time));
                     LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("[Exception :] {0} /[Trace :] {1}",
                         e.Message, e.StackTrace));
+                    throw;
                 }
             }
         }

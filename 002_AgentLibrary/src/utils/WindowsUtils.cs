@@ -148,7 +148,7 @@ namespace AgentLibrary.utils
         public static void ProcessJobString(String FetchJobString, String authtoken)
         {
             _authtoken = authtoken.Trim();
-            FetchJobString = FetchJobString.Trim();
+            FetchJobString = (FetchJobString ?? "").Trim();
             switch (FetchJobString)
             {                
                 case "":
@@ -268,6 +268,11 @@ namespace AgentLibrary.utils
 
                 }
             }
+            // Text that is no job ends the cycle, so a server that keeps sending it is not asked again.
+            if (job.Count() < 3)
+            {
+                return;
+            }
             string fetchJobString = ServerUtils.FetchJobString(_authtoken);
             ProcessJobString(fetchJobString, _authtoken);
 
@@ -313,6 +318,7 @@ namespace AgentLibrary.utils
                                         string accountId = (string)jobJson["accountId"];
                                         if (AgentLibrary.ApplicationData.Features.isPasswordResetenabled)
                                         {
+                                            _authtoken = authtoken;
                                             ChangeServiceAccountPassword(accountName, password, isRestart, domain, accountId.ToString(), agentId);
                                         }else
                                         {
@@ -444,7 +450,7 @@ namespace AgentLibrary.utils
                                         var listenerTimeout = (string)data["listenerTimeout"];
                                         var includeDisabledAccounts = (string)data["includeDisabledAccounts"];
                                         var jobScheduleTime = (string)data["jobScheduleInterval"];
-                                        var TrustedCertificate = "true" == (string)data["sslCertificateEnabled"] ? "yes" : "no";
+                                        var TrustedCertificate = (string)data["sslCertificateEnabled"] == null ? null : "true" == (string)data["sslCertificateEnabled"] ? "yes" : "no";
                                         var accountFilter = (string)data["accountFilter"];
 
                                         if (userScheduleTime != null)
@@ -726,9 +732,6 @@ namespace AgentLibrary.utils
         /// </summary>
         public static void ChangeServiceAccountPassword(string accountName, string password, string isRestart, string domainName, string accountId, string agentId = "")
         {
-            string isChangePasswordSuccess = "FAILED";
-            string isRestartSuccess = "FAILED";
-
             try
             {
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Inside SA_CHANGE_PASSWORD");
@@ -738,6 +741,8 @@ namespace AgentLibrary.utils
                 ManagementObjectSearcher mgmtObjSearcher = new ManagementObjectSearcher(serviceQueryStr);
                 foreach (ManagementObject mgmtObj in mgmtObjSearcher.Get())
                 {
+                    string isChangePasswordSuccess = "FAILED";
+                    string isRestartSuccess = "FAILED";
                     string serviceName = null;
                     try
                     {

@@ -64,10 +64,12 @@ namespace AgentLibrary.utils
             bool flag = false;
             try
             {
-                ManagementObjectSearcher search = new ManagementObjectSearcher(@"root\CIMV2\Security\MicrosoftVolumeEncryption",
+                using ManagementObjectSearcher search = new ManagementObjectSearcher(@"root\CIMV2\Security\MicrosoftVolumeEncryption",
                     "SELECT * FROM Win32_EncryptableVolume");
-                foreach (ManagementObject queryObj in search.Get())
+                using ManagementObjectCollection volumes = search.Get();
+                foreach (ManagementObject queryObj in volumes)
                 {
+                    using ManagementObject volume = queryObj;
                     int protectionStatus = Convert.ToInt32(queryObj["ProtectionStatus"]);
                     // One volume with status 0 fails the whole check. No volumes at all also gives
                     // false.

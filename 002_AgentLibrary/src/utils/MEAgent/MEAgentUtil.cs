@@ -117,7 +117,7 @@ namespace AgentLibrary.utils.MEAgent
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "ME Agent Installation about to start");
                 MEAgentInstallationDirectory = Environment.ExpandEnvironmentVariables(MEAgentInstallationDirectory);
 
-                Process myProcess = new Process
+                using Process myProcess = new Process
                 {
                     StartInfo =
                     {
@@ -155,7 +155,7 @@ namespace AgentLibrary.utils.MEAgent
 
                 // The container, server and agent ids given here are the same values written into
                 // the install-time config, as server_uuid, ctr_uuid and application_uuid.
-                Process myProcess = new Process
+                using Process myProcess = new Process
                 {
                     StartInfo =
                     {
@@ -324,7 +324,7 @@ namespace AgentLibrary.utils.MEAgent
         {
             // Example: {"meagent":{"configuration":{"samplekey":"sample value"}}} gives the line
             // samplekey=sample value. Each property prints as "samplekey": "sample value", is
-            // split at the colon, and then has its quotes stripped.
+            // split at its first colon, and then has its quotes stripped.
             string yamlData = "";
             LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("ParseConfFromPEHeader : JSONData - {0}\n", json));
             try
@@ -335,7 +335,7 @@ namespace AgentLibrary.utils.MEAgent
 
                 foreach (JToken conf in configuration)
                 {
-                    string[] keyVal = conf.ToString().Split(':');
+                    string[] keyVal = conf.ToString().Split(new[] { ':' }, 2);
                     yamlData += keyVal[0] + "=" + keyVal[1].TrimStart().TrimEnd() + "\n";
                 }
             }

@@ -131,6 +131,7 @@ namespace AgentLibrary.utils.MEAgent
             }
             Marshal.FreeHGlobal(meagentProperties.mea_res_id);
             Marshal.FreeHGlobal(meagentProperties.mea_version);
+            Marshal.FreeHGlobal(meagentProperties.mea_meuid);
 
             return returnVal;
         }
