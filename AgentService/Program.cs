@@ -76,7 +76,7 @@ namespace AgentService
         private static void RunCycle()
         {
             string authtoken = RegistryUtils.GetAuthtokenFromRegistry().Value ?? InstallationData.TemporaryTokenStore;
-            if (AppData.ServiceData.IsPMPServer)
+            if (ServiceData.IsPMPServer)
             {
                 Step("servlet jobs", () =>
                 {

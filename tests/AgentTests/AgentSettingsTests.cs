@@ -37,7 +37,7 @@ namespace AgentTests
             Assert.Equal("42", AgentDetails.AgentID);
             Assert.Equal(@"domain\admin", AgentDetails.UserName);
             Assert.Equal(new[] { "Administrators", "Backup Operators" }, AgentDetails.ElevateGroups);
-            Assert.False(AppData.ServiceData.IsPMPServer);
+            Assert.False(ServiceData.IsPMPServer);
         }
 
         [Fact]
@@ -53,7 +53,7 @@ namespace AgentTests
             Assert.Equal(LogUtil.LOGLEVELINFO, AgentDetails.AgentLogLevel);
             Assert.Empty(AgentDetails.ElevateGroups);
             Assert.False(AgentDetails.isTrustedCert);
-            Assert.True(AppData.ServiceData.IsPMPServer);
+            Assert.True(ServiceData.IsPMPServer);
         }
 
         [Fact]

@@ -111,7 +111,7 @@ namespace AgentTests
             Directory.CreateDirectory(bin);
             InstallationData.InstallationPath = bin;
             AgentDetails.AgentType = "PAM";
-            AppData.ServiceData.SetServerasPAM();
+            ServiceData.SetServerasPAM();
             AgentDetails.ServerName = "localhost";
             AgentDetails.ServerPort = Port.ToString();
             AgentDetails.OrgAgentKey = "ORG";

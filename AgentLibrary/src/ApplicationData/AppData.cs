@@ -32,16 +32,6 @@ namespace AgentLibrary.ApplicationData
         public static string Agent0AgentFilePath => Path.Combine(InstallationFolder, "0Agent.exe");
 
         public static string AgentOsQueryFilePath => Path.Combine(InstallationFolder, "osqueryd.exe");
-
-        /// <summary>
-        /// Callers reach these both as AppData.X and as AgentLibrary.ApplicationData.X; the nested names
-        /// inherit the same static members, so both names share one state.
-        /// </summary>
-        public class ServerData : global::AgentLibrary.ApplicationData.ServerData { }
-
-        public class InstallationData : global::AgentLibrary.ApplicationData.InstallationData { }
-
-        public class ServiceData : global::AgentLibrary.ApplicationData.ServiceData { }
     }
 
     public class ServerData

@@ -46,11 +46,11 @@ namespace AgentLibrary.utils
                                 // Any value other than PMP, in any letter case, selects PAM.
                                 if (AgentDetails.AgentType.Equals("PMP", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    AppData.ServiceData.SetServerasPMP();
+                                    ServiceData.SetServerasPMP();
                                 }
                                 else
                                 {
-                                    AppData.ServiceData.SetServerasPAM();
+                                    ServiceData.SetServerasPAM();
                                 }
                                 break;
                             case "ServerName":
@@ -58,11 +58,11 @@ namespace AgentLibrary.utils
                                 // The base URI is rebuilt whenever either the name or the port is
                                 // read, so it is right whichever line comes first. The first
                                 // rebuild uses whatever the other field held at that point.
-                                AppData.ServerData.UpdateBaseUri(AgentDetails.ServerName, AgentDetails.ServerPort);
+                                ServerData.UpdateBaseUri(AgentDetails.ServerName, AgentDetails.ServerPort);
                                 break;
                             case "ServerPort":
                                 AgentDetails.ServerPort = data[1];
-                                AppData.ServerData.UpdateBaseUri(AgentDetails.ServerName, AgentDetails.ServerPort);
+                                ServerData.UpdateBaseUri(AgentDetails.ServerName, AgentDetails.ServerPort);
                                 break;
                             case "ScheduleInterval":
                                 AgentDetails.ScheduleInterval = data[1];

@@ -35,7 +35,7 @@ namespace AgentLibrary.utils
                     return false;
                 }
                 string clientPath = Process.GetProcessById((int)processId).MainModule.FileName;
-                string agentFolder = Path.GetFullPath(Path.Combine(AppData.InstallationData.InstallationPath, ".."));
+                string agentFolder = Path.GetFullPath(Path.Combine(InstallationData.InstallationPath, ".."));
                 return Path.GetFullPath(clientPath).StartsWith(agentFolder, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception e)

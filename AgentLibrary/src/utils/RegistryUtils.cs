@@ -256,7 +256,7 @@ namespace AgentLibrary.utils
 
             String temporarykey="<ELEVATE_KEY_16>";
             byte[] encryptedAuthtoken = SecurityUtils.EncryptStringToBytes_Aes(authtoken, Encoding.Unicode.GetBytes(temporarykey));
-            XmlTextWriter textWritter = new XmlTextWriter(AppData.InstallationData.InstallationPath + "/ElevateKey.xml", null);
+            XmlTextWriter textWritter = new XmlTextWriter(InstallationData.InstallationPath + "/ElevateKey.xml", null);
             textWritter.WriteStartDocument();
             textWritter.WriteStartElement("publickey");
             textWritter.WriteString(Encoding.Unicode.GetString(encryptedAuthtoken));
@@ -269,7 +269,7 @@ namespace AgentLibrary.utils
 
             String temporarykey = "<ELEVATE_KEY_16>";
             byte[] encryptedAuthtoken = SecurityUtils.EncryptStringToBytes_Aes(authtoken, Encoding.Unicode.GetBytes(temporarykey));
-            System.IO.File.WriteAllBytes(AppData.InstallationData.InstallationPath + "\\ElevateKey.txt", encryptedAuthtoken);
+            System.IO.File.WriteAllBytes(InstallationData.InstallationPath + "\\ElevateKey.txt", encryptedAuthtoken);
 
 
         }
@@ -289,9 +289,9 @@ namespace AgentLibrary.utils
                     serverDetailsKey = Registry.ClassesRoot.CreateSubKey(String.Format("{0}", registryPath));
                 }
                 // The path is written only when known. A null value would make SetValue throw.
-                if (serverDetailsKey != null && AppData.InstallationData.InstallationPath != null)
+                if (serverDetailsKey != null && InstallationData.InstallationPath != null)
                 {
-                    serverDetailsKey.SetValue("path", AppData.InstallationData.InstallationPath);
+                    serverDetailsKey.SetValue("path", InstallationData.InstallationPath);
                 }
                 serverDetailsKey?.Close();
             }
@@ -318,28 +318,28 @@ namespace AgentLibrary.utils
                 using RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
                 if (serverDetailsKey != null && serverDetailsKey.GetValue("path") != null)
                 {
-                    AppData.InstallationData.InstallationPath = (string)serverDetailsKey.GetValue("path");
-                    LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("Installation Path Updated : {0}", AppData.InstallationData.InstallationPath));
+                    InstallationData.InstallationPath = (string)serverDetailsKey.GetValue("path");
+                    LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("Installation Path Updated : {0}", InstallationData.InstallationPath));
                 }
             }
             catch (Exception e)
             {
-                if (AppData.InstallationData.InstallationPath == null)
+                if (InstallationData.InstallationPath == null)
                 {
-                    AppData.InstallationData.InstallationPath = System.IO.Directory.GetCurrentDirectory();
-                    LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("Installation Path Updated : {0}", AppData.InstallationData.InstallationPath));
+                    InstallationData.InstallationPath = System.IO.Directory.GetCurrentDirectory();
+                    LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("Installation Path Updated : {0}", InstallationData.InstallationPath));
                 }
                 LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("An exception occurred during GetInstallationPathinRegistry : {0}.", e.Message));
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("StackTrace : {0}.", e.Message));
             }
-            if (AppData.InstallationData.InstallationPath == null)
+            if (InstallationData.InstallationPath == null)
             {
-                if (AppData.InstallationData.InstallationPath == null)
+                if (InstallationData.InstallationPath == null)
                 {
-                    AppData.InstallationData.InstallationPath = System.IO.Directory.GetCurrentDirectory();
-                    LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("Installation Path Updated : {0}", AppData.InstallationData.InstallationPath));
+                    InstallationData.InstallationPath = System.IO.Directory.GetCurrentDirectory();
+                    LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("Installation Path Updated : {0}", InstallationData.InstallationPath));
                 }
-                AppData.InstallationData.InstallationPath = System.IO.Directory.GetCurrentDirectory();
+                InstallationData.InstallationPath = System.IO.Directory.GetCurrentDirectory();
             }
         }
         public static KeyValuePair<bool, string> GetAuthtokenFromRegistry()
