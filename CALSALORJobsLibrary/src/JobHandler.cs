@@ -234,7 +234,7 @@ namespace CALSALORJobsLibrary
                 if(String.IsNullOrEmpty((string)jsonObject.caName))
                 {
                 caName=RegistryUtils.getCAServerName();
-                caServername=System.Environment.MachineName;
+                caServername=Environment.MachineName;
                 }
                 else
                 {

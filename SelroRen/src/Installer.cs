@@ -20,11 +20,11 @@ namespace SelroRen
         {
             string paths = AppDomain.CurrentDomain.BaseDirectory + "CALSALORData.json";
             Log.LogMessage("JSONPath is" + paths,false);
-            string jsonText = System.IO.File.ReadAllText(paths);
+            string jsonText = File.ReadAllText(paths);
             // Leading whitespace is stripped and the file rewritten on disk before parsing,
             // because ReadAndStoreJson reads the file again rather than taking this text.
             jsonText = jsonText.TrimStart();
-            System.IO.File.WriteAllText(paths, jsonText);
+            File.WriteAllText(paths, jsonText);
             ReadAndStoreJson(paths);
             Log.LogMessage("JSON Values Read",false);
         }
@@ -131,7 +131,7 @@ namespace SelroRen
         {
             try
             {
-                Config.jsonData = System.IO.File.ReadAllText(filePath);
+                Config.jsonData = File.ReadAllText(filePath);
                 dynamic root = JsonConvert.DeserializeObject(Config.jsonData);
 
                 // Access configuration details from the JSON

@@ -28,8 +28,8 @@ namespace AgentLibrary.utils
         {
             try
             {
-                AgentLibrary.utils.LogUtil.Log(AgentLibrary.utils.LogUtil.LOGLEVELDEBUG, "The agent.conf path " + AppData.AgentConfFilePath);
-                string[] configData = System.IO.File.ReadAllLines(AppData.AgentConfFilePath);
+                LogUtil.Log(LogUtil.LOGLEVELDEBUG, "The agent.conf path " + AppData.AgentConfFilePath);
+                string[] configData = File.ReadAllLines(AppData.AgentConfFilePath);
 
                 foreach (string eachprop in configData)
                 {
@@ -109,7 +109,7 @@ namespace AgentLibrary.utils
                                 {
                                     AgentDetails.isTrustedCert = true;
                                 }
-                                AgentLibrary.utils.LogUtil.Log(AgentLibrary.utils.LogUtil.LOGLEVELDEBUG, "The agent.conf prop TrustedCert loaded " + AgentDetails.isTrustedCert.ToString());
+                                LogUtil.Log(LogUtil.LOGLEVELDEBUG, "The agent.conf prop TrustedCert loaded " + AgentDetails.isTrustedCert.ToString());
                                 break;
                             case "agentId":
                                 AgentDetails.AgentID = data[1];
@@ -165,7 +165,7 @@ namespace AgentLibrary.utils
             }
             catch (Exception e)
             {
-                AgentLibrary.utils.LogUtil.Log(AgentLibrary.utils.LogUtil.LOGLEVELINFO, string.Format("The agent.conf file at {0} could not be loaded: {1}", AppData.AgentConfFilePath, e.Message));
+                LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("The agent.conf file at {0} could not be loaded: {1}", AppData.AgentConfFilePath, e.Message));
             }
         }
 

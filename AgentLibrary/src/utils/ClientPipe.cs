@@ -72,7 +72,7 @@ namespace AgentLibrary.utils
 
             try
             {
-                string json = Newtonsoft.Json.JsonConvert.SerializeObject(request);
+                string json = JsonConvert.SerializeObject(request);
                 await _writeLock.WaitAsync().ConfigureAwait(false);
                 try
                 {
@@ -102,7 +102,7 @@ namespace AgentLibrary.utils
                     string line = await _reader.ReadLineAsync().ConfigureAwait(false);
                     if (line == null) break;
                     PipeDTO dto;
-                    try { dto = Newtonsoft.Json.JsonConvert.DeserializeObject<PipeDTO>(line); }
+                    try { dto = JsonConvert.DeserializeObject<PipeDTO>(line); }
                     catch { continue; }
 
                     if (dto != null && !dto.IsRequest && _pendingRequests.TryGetValue(dto.Id, out var tcs))

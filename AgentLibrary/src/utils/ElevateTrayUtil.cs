@@ -29,7 +29,7 @@ namespace AgentLibrary.utils
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Exited while fetching authtoken.");
                 return "Agent service not running";
             }
-            var machineName = System.Net.Dns.GetHostName();
+            var machineName = Dns.GetHostName();
             var currentLoggedInUserName = getCurrentUser();
 
 
@@ -109,7 +109,7 @@ namespace AgentLibrary.utils
                     Scope = new ManagementScope(@"root\CIMV2");
                 }
                 // GroupComponent uses this machine's name, so only local groups are matched.
-                string queryString = "SELECT * FROM Win32_GroupUser where GroupComponent=\"Win32_Group.Domain='" + EscapeWqlKeyValue(System.Environment.MachineName) + "',Name='" + EscapeWqlKeyValue(groupName) + "'\" and PartComponent=\"Win32_UserAccount.Domain='" + EscapeWqlKeyValue(domain) + "',Name='" + EscapeWqlKeyValue(userName) + "'\"";
+                string queryString = "SELECT * FROM Win32_GroupUser where GroupComponent=\"Win32_Group.Domain='" + EscapeWqlKeyValue(Environment.MachineName) + "',Name='" + EscapeWqlKeyValue(groupName) + "'\" and PartComponent=\"Win32_UserAccount.Domain='" + EscapeWqlKeyValue(domain) + "',Name='" + EscapeWqlKeyValue(userName) + "'\"";
 
                 ObjectQuery Query = new ObjectQuery(queryString);
 
@@ -398,7 +398,7 @@ namespace AgentLibrary.utils
         {
             var userAccount = WindowsIdentity.GetCurrent().Name; // returns "domain\user"
             if (!userAccount.Contains("\\"))
-                userAccount = System.Environment.MachineName + "\\" + userAccount;
+                userAccount = Environment.MachineName + "\\" + userAccount;
             return userAccount.ToLower();
         }
     }

@@ -27,18 +27,18 @@ namespace AgentLibrary.utils
             string authtoken = "";
             try
             {
-                bool isPasswordResetenabled = AgentLibrary.ApplicationData.Features.isPasswordResetenabled;
-                bool isSSPEEnabled = AgentLibrary.ApplicationData.Features.isSSPEEnabled;
+                bool isPasswordResetenabled = Features.isPasswordResetenabled;
+                bool isSSPEEnabled = Features.isSSPEEnabled;
 
 
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Getting Authtoken from the server started."));
                 // The two feature flags are bools and format as "True" or "False" in the query
                 // string. installType is inserted as given.
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType={0}&installKey={1}&agentname={2}&scheduletime={3}&userScheduleTime={4}&os={5}&username={6}&orgAgentKey={7}&agentTypeId=2&isPasswordResetenabled={8}&isSSPEEnabled={9}&agentVersion={10}", installType, AgentLibrary.ApplicationData.InstallationData.InstallationKey, System.Net.Dns.GetHostName(), AgentLibrary.ApplicationData.AgentDetails.ScheduleInterval, AgentLibrary.ApplicationData.AgentDetails.UserAddScheduleInterval, AgentLibrary.ApplicationData.AgentDetails.OSType, AgentLibrary.ApplicationData.AgentDetails.UserName, AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey, isPasswordResetenabled, isSSPEEnabled, AgentLibrary.ApplicationData.AgentDetails.Version);
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType={0}&installKey={1}&agentname={2}&scheduletime={3}&userScheduleTime={4}&os={5}&username={6}&orgAgentKey={7}&agentTypeId=2&isPasswordResetenabled={8}&isSSPEEnabled={9}&agentVersion={10}", installType, InstallationData.InstallationKey, System.Net.Dns.GetHostName(), AgentDetails.ScheduleInterval, AgentDetails.UserAddScheduleInterval, AgentDetails.OSType, AgentDetails.UserName, AgentDetails.OrgAgentKey, isPasswordResetenabled, isSSPEEnabled, AgentDetails.Version);
 
                 // No token exists yet, so an empty one is passed. The response is returned exactly
                 // as received. The check below treats null and "" alike, so callers should too.
-                authtoken = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), "");
+                authtoken = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), "");
 
                 if (authtoken != null && authtoken.Length > 0)
                 {
@@ -87,9 +87,9 @@ namespace AgentLibrary.utils
                 string requestType = "UpdateApplicationElevationStatus";
                 string loggedinusername = Environment.UserName;
 
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType={0}&agentname={1}&username={2}&orgAgentKey={3}&reason={4}&loggedinuser={5}&filename={6}&userAccount={7}&value={8}", requestType, System.Net.Dns.GetHostName(), AgentLibrary.ApplicationData.AgentDetails.UserName, AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey, reason, loggedinusername, System.IO.Path.GetFileName(applicationName), accountName, value);
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType={0}&agentname={1}&username={2}&orgAgentKey={3}&reason={4}&loggedinuser={5}&filename={6}&userAccount={7}&value={8}", requestType, System.Net.Dns.GetHostName(), AgentDetails.UserName, AgentDetails.OrgAgentKey, reason, loggedinusername, System.IO.Path.GetFileName(applicationName), accountName, value);
 
-                responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 if (responseFromServer != null && responseFromServer.Length > 0)
                 {
@@ -136,9 +136,9 @@ namespace AgentLibrary.utils
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("SHA256SUM : {0} for the file : {1}", sha256sum, applicationName));
 
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType={0}&agentname={1}&username={2}&orgAgentKey={3}&reason={4}&loggedinuser={5}&filename={6}&SHA256SUM={7}", requestType, System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentLibrary.ApplicationData.AgentDetails.UserName), AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey, reason, loggedinusername, System.IO.Path.GetFileName(applicationName), sha256sum);
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType={0}&agentname={1}&username={2}&orgAgentKey={3}&reason={4}&loggedinuser={5}&filename={6}&SHA256SUM={7}", requestType, System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentDetails.UserName), AgentDetails.OrgAgentKey, reason, loggedinusername, System.IO.Path.GetFileName(applicationName), sha256sum);
 
-                responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 if (responseFromServer != null && responseFromServer.Length > 0)
                 {
@@ -171,9 +171,9 @@ namespace AgentLibrary.utils
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Authenticating agent.");
 
 
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType={0}&resourceName={1}&os=Windows&username={2}&orgAgentKey={3}", "AuthenticateAgent", System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentLibrary.ApplicationData.AgentDetails.UserName), AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey);
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType={0}&resourceName={1}&os=Windows&username={2}&orgAgentKey={3}", "AuthenticateAgent", System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentDetails.UserName), AgentDetails.OrgAgentKey);
 
-                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("Response for AuthenticateAgent : [{0}]", responseFromServer));
 
@@ -235,9 +235,9 @@ namespace AgentLibrary.utils
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("AddAccounts to the server started."));
 
 
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?resourceName={0}&userAccount={1}&username={2}&requestType={3}&orgAgentKey={4}", System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(account), HttpUtility.UrlEncode(AgentLibrary.ApplicationData.AgentDetails.UserName), "AddUserAccount", HttpUtility.UrlEncode(AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey));
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?resourceName={0}&userAccount={1}&username={2}&requestType={3}&orgAgentKey={4}", System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(account), HttpUtility.UrlEncode(AgentDetails.UserName), "AddUserAccount", HttpUtility.UrlEncode(AgentDetails.OrgAgentKey));
 
-                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("Response for adduseraccount {0} : [{1}]", account, responseFromServer));
                 // Only an empty body after trimming counts as added. AUTHENTICATION_FAILED and any
@@ -279,9 +279,9 @@ namespace AgentLibrary.utils
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("UpdateuserAddTime to the server started."));
 
 
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?resourceName={0}&requestType={1}&userScheduleTime={2}&username={3}&orgAgentKey={4}", System.Net.Dns.GetHostName(), "UpdateUserAddTime", AgentLibrary.ApplicationData.AgentDetails.UserAddScheduleInterval, HttpUtility.UrlEncode(AgentLibrary.ApplicationData.AgentDetails.UserName), HttpUtility.UrlEncode(AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey));
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?resourceName={0}&requestType={1}&userScheduleTime={2}&username={3}&orgAgentKey={4}", System.Net.Dns.GetHostName(), "UpdateUserAddTime", AgentDetails.UserAddScheduleInterval, HttpUtility.UrlEncode(AgentDetails.UserName), HttpUtility.UrlEncode(AgentDetails.OrgAgentKey));
 
-                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("Response for UpdateUserAddTime : [{0}]", responseFromServer));
                 switch (responseFromServer.Trim())
@@ -317,9 +317,9 @@ namespace AgentLibrary.utils
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("Getting FetchJobString from the server started."));
 
 
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?agentname={0}&requestType=FetchJob&orgAgentKey={1}", System.Net.Dns.GetHostName(), AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey);
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?agentname={0}&requestType=FetchJob&orgAgentKey={1}", System.Net.Dns.GetHostName(), AgentDetails.OrgAgentKey);
 
-                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 // Any body other than AUTHENTICATION_FAILED or whitespace is returned untrimmed as
                 // the job string. A whitespace-only body trims to "" and yields null. Null is also
@@ -362,9 +362,9 @@ namespace AgentLibrary.utils
 
 
                 // isVerified is an int and formats as plain digits, e.g. 1 becomes value=1.
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?value={0}&requestType=CompleteVerifyJob&id={1}&orgAgentKey={2}&agentname={3}", isVerified, id, AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey, System.Net.Dns.GetHostName());
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?value={0}&requestType=CompleteVerifyJob&id={1}&orgAgentKey={2}&agentname={3}", isVerified, id, AgentDetails.OrgAgentKey, System.Net.Dns.GetHostName());
 
-                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("Response for UpdateVerifyPasswordStatus  for ID : {1} : [{0}]", responseFromServer, id));
                 // An empty body is the server's success answer for this request.
@@ -406,9 +406,9 @@ namespace AgentLibrary.utils
 
 
                 // isChanged formats as plain digits, e.g. 0 becomes value=0.
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?value={0}&requestType=CompleteResetJob&id={1}&orgAgentKey={2}&agentname={3}", isChanged, id, AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey, System.Net.Dns.GetHostName());
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?value={0}&requestType=CompleteResetJob&id={1}&orgAgentKey={2}&agentname={3}", isChanged, id, AgentDetails.OrgAgentKey, System.Net.Dns.GetHostName());
 
-                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("Response for UpdateChangeLocalAccountPassword  for ID : {1} : [{0}]", responseFromServer, id));
                 switch (responseFromServer.Trim())
@@ -448,9 +448,9 @@ namespace AgentLibrary.utils
 
                 // This report names the host as resourceName rather than agentname. isChanged and
                 // isRestarted are sent exactly as the caller passes them.
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?value={0}&requestType=CompleteSAResetJob&id={1}&orgAgentKey={2}&resourceName={3}&serviceName={4}&restartStatus={5}", isChanged, id, AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey, System.Net.Dns.GetHostName(), serviceName, isRestarted);
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?value={0}&requestType=CompleteSAResetJob&id={1}&orgAgentKey={2}&resourceName={3}&serviceName={4}&restartStatus={5}", isChanged, id, AgentDetails.OrgAgentKey, System.Net.Dns.GetHostName(), serviceName, isRestarted);
 
-                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("Response for UpdateChangeServiceAccountPassword  for ID : {1} : [{0}].", responseFromServer, id));
                 switch (responseFromServer.Trim())
@@ -487,9 +487,9 @@ namespace AgentLibrary.utils
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "IsAgentDisAssociated agent.");
 
 
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType={0}&resourceName={1}&os=Windows&username={2}&orgAgentKey={3}", "IsAgentDisassociated", System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentLibrary.ApplicationData.AgentDetails.UserName), AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey);
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType={0}&resourceName={1}&os=Windows&username={2}&orgAgentKey={3}", "IsAgentDisassociated", System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentDetails.UserName), AgentDetails.OrgAgentKey);
 
-                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("Response for AuthenticateAgent : [{0}]", responseFromServer));
 
@@ -539,9 +539,9 @@ namespace AgentLibrary.utils
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("UpdateReloadAgentConf to the server started."));
 
 
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType=CompleteReloadConfJob&id={0}&agentname={1}&username={2}&orgAgentKey={3}", id, System.Net.Dns.GetHostName(), AgentLibrary.ApplicationData.AgentDetails.UserName, AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey);
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType=CompleteReloadConfJob&id={0}&agentname={1}&username={2}&orgAgentKey={3}", id, System.Net.Dns.GetHostName(), AgentDetails.UserName, AgentDetails.OrgAgentKey);
 
-                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("Response for UpdateReloadAgentConf  for ID : {1} : [{0}]", responseFromServer, id));
                 switch (responseFromServer.Trim())
@@ -583,8 +583,8 @@ namespace AgentLibrary.utils
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("DownloadPwdResetListener to the server started"));
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("DownloadPwdResetListener to the server started for {0}", accountName));
 
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType=DownloadPasswordResetListener&id={0}&agentname={1}&username={2}&orgAgentKey={3}&listenerId={4}&listenerName={5}", resid, System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentLibrary.ApplicationData.AgentDetails.UserName), AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey, listenerId, listenerName);
-                var serverUrl = string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl);
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType=DownloadPasswordResetListener&id={0}&agentname={1}&username={2}&orgAgentKey={3}&listenerId={4}&listenerName={5}", resid, System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentDetails.UserName), AgentDetails.OrgAgentKey, listenerId, listenerName);
+                var serverUrl = string.Format("{0}{1}", ServerData.BaseUri, requrl);
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("URL for DownloadPwdResetListener for  : {1} : acc:[{0}]", serverUrl, accountName));
                 String responseFromServer = RequestCallManager.GetFileRequest(serverUrl, folderPath, listenerName, filesize, true, listenerId, listenerParams, listenerPrecommand, authtoken);
@@ -649,9 +649,9 @@ namespace AgentLibrary.utils
 
                 // isSuccess carries the bool as "True" or "False", while the JSON status carries
                 // SUCCESS or FAILED for the same outcome.
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType=UpdateListenerDownloadStatus&id={0}&agentname={1}&username={2}&orgAgentKey={3}&isSuccess={4}&listenerId={5}&listenerDownloadDetails={6}", resid, System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentLibrary.ApplicationData.AgentDetails.UserName), AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey, isDownloaded, listenerId, listenerDownloadDetails);
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType=UpdateListenerDownloadStatus&id={0}&agentname={1}&username={2}&orgAgentKey={3}&isSuccess={4}&listenerId={5}&listenerDownloadDetails={6}", resid, System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentDetails.UserName), AgentDetails.OrgAgentKey, isDownloaded, listenerId, listenerDownloadDetails);
 
-                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("Response for UpdateListenerDownloadStatusinServer  for ID : {1} : [{0}]", responseFromServer, resid));
                 switch (responseFromServer.Trim())
@@ -704,9 +704,9 @@ namespace AgentLibrary.utils
                 // The token is written as ***** so it does not appear in debug logs.
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format(" UpdateListenerExecutionStatusinServer resId={0}, accountId={1}, accountName={2}, isExecuted={3}, _authtoken={4}, listenerExecutionDetails={5}", resId, accountId, accountName, isExecuted, "*****", listenerExecutionDetails));
 
-                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType=UpdateListenerExecutionStatus&id={0}&agentname={1}&username={2}&orgAgentKey={3}&isSuccess={4}&listenerId={5}&listenerExecutionDetails={6}", resId, System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentLibrary.ApplicationData.AgentDetails.UserName), AgentLibrary.ApplicationData.AgentDetails.OrgAgentKey, isExecuted, listenerId, listenerExecutionDetails);
+                string requrl = string.Format("/servlet/AgentPasswordResetServlet?requestType=UpdateListenerExecutionStatus&id={0}&agentname={1}&username={2}&orgAgentKey={3}&isSuccess={4}&listenerId={5}&listenerExecutionDetails={6}", resId, System.Net.Dns.GetHostName(), HttpUtility.UrlEncode(AgentDetails.UserName), AgentDetails.OrgAgentKey, isExecuted, listenerId, listenerExecutionDetails);
 
-                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", AgentLibrary.ApplicationData.ServerData.BaseUri, requrl), authtoken);
+                string responseFromServer = RequestCallManager.GetRequest(string.Format("{0}{1}", ServerData.BaseUri, requrl), authtoken);
 
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("Response for UpdateListenerExecutionStatus  for ID : {1} : [{0}]", responseFromServer, resId));
                 switch (responseFromServer.Trim())

@@ -125,7 +125,7 @@ namespace AgentLibrary.utils
             {
                 // The database file is created only when it is missing and createfile is true.
                 // Permissions are set only at that moment.
-                if (!System.IO.File.Exists(AppData.AgentDBPath) & createfile)
+                if (!File.Exists(AppData.AgentDBPath) & createfile)
                 {
                     SQLiteConnection.CreateFile(AppData.AgentDBPath);
                     SetFilePermissions();

@@ -87,15 +87,15 @@ namespace AgentLibrary.utils
             {
                 ManagementObjectSearcher mgmtObjSearcher = new ManagementObjectSearcher("select * from Win32_UserAccount Where Domain=\"" + Environment.MachineName + "\"");
 
-                if ("WindowsDomain".Equals(AgentLibrary.ApplicationData.AgentDetails.OSType))
+                if ("WindowsDomain".Equals(AgentDetails.OSType))
                 {
-                    if (!string.IsNullOrEmpty(AgentLibrary.ApplicationData.AgentDetails.AccountFilter))
+                    if (!string.IsNullOrEmpty(AgentDetails.AccountFilter))
                     {
                         mgmtObjSearcher = new ManagementObjectSearcher("select * from Win32_UserAccount Where Domain=\"" + Environment.UserDomainName + "\"");
                     }
                 }
 
-                bool fetchDisabledAccount = AgentLibrary.ApplicationData.AgentDetails.FetchDisabledAccount;
+                bool fetchDisabledAccount = AgentDetails.FetchDisabledAccount;
                 foreach (ManagementObject mgmtObj in mgmtObjSearcher.Get())
                 {
                     string accountName = mgmtObj["Name"].ToString();
@@ -115,7 +115,7 @@ namespace AgentLibrary.utils
 
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Fetched Win32_UserAccount successfully. Users Count : {0}.", accounts.Count));
 
-                if (!string.IsNullOrEmpty(AgentLibrary.ApplicationData.AgentDetails.AccountFilter))
+                if (!string.IsNullOrEmpty(AgentDetails.AccountFilter))
                 {
                     List<string> filteredAccounts = FilterAccounts(accounts);
                     LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Filtered Win32_UserAccount successfully. Users Count : {0}.", filteredAccounts.Count));
@@ -135,7 +135,7 @@ namespace AgentLibrary.utils
         }
         public static List<string> FilterAccounts(List<string> userList)
         {
-            string userFilter = AgentLibrary.ApplicationData.AgentDetails.AccountFilter;
+            string userFilter = AgentDetails.AccountFilter;
             Regex regex = new Regex(userFilter);
             List<string> filteredAccounts = userList.Where(i => regex.IsMatch(i)).ToList();
 
@@ -316,7 +316,7 @@ namespace AgentLibrary.utils
                                         string isRestart = (string)jobJson["isRestart"];
                                         string domain = (string)jobJson["domainName"];
                                         string accountId = (string)jobJson["accountId"];
-                                        if (AgentLibrary.ApplicationData.Features.isPasswordResetenabled)
+                                        if (Features.isPasswordResetenabled)
                                         {
                                             _authtoken = authtoken;
                                             ChangeServiceAccountPassword(accountName, password, isRestart, domain, accountId.ToString(), agentId);
@@ -328,7 +328,7 @@ namespace AgentLibrary.utils
                                     }
                                 case "VERIFYPASSWORD":
                                     {
-                                      if (AgentLibrary.ApplicationData.Features.isPasswordResetenabled)
+                                      if (Features.isPasswordResetenabled)
                                       {
                                         string accountName = (string)jobJson["accountName"];
                                         string password = (string)jobJson["password"];
@@ -345,7 +345,7 @@ namespace AgentLibrary.utils
                                     }
                                 case "CHANGEPASSWORD":
                                     {
-                                        if (AgentLibrary.ApplicationData.Features.isPasswordResetenabled)
+                                        if (Features.isPasswordResetenabled)
                                         {
                                             string accountName = (string)jobJson["accountName"];
                                             string password = (string)jobJson["password"];
@@ -372,7 +372,7 @@ namespace AgentLibrary.utils
                                         if (userName != null)
                                         {
                                             userName = userName.Trim();
-                                            ApplicationData.AgentDetails.UserName = userName == "" ? ApplicationData.AgentDetails.UserName : userName;
+                                            AgentDetails.UserName = userName == "" ? AgentDetails.UserName : userName;
                                             LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Changed Username in agent.conf to {0}", userName));
                                         }
                                         AgentUtil.SaveAgentDetailsinConfFile();
@@ -410,7 +410,7 @@ namespace AgentLibrary.utils
                                     {
                                         string resId = (string)jobJson["resourceId"];
 
-                                        if (AgentLibrary.ApplicationData.Features.isPasswordResetenabled)
+                                        if (Features.isPasswordResetenabled)
                                         {
                                             List<string> userList = WindowsUtils.GetUserAccountsofLocalMachine();
                                             if (userList.Count == 0)
@@ -424,7 +424,7 @@ namespace AgentLibrary.utils
                                                     LogUtil.Log(LogUtil.LOGLEVELINFO, "Some accounts failed to add into the resource.");
                                                 }
                                                 postDataJObject = new JObject();
-                                                postDataJObject.Add("userScheduleTime", ApplicationData.AgentDetails.UserAddScheduleInterval);
+                                                postDataJObject.Add("userScheduleTime", AgentDetails.UserAddScheduleInterval);
                                                 postDataJObject.Add("resourceId", resId);
                                                 ServerUtilsWithJSONResponse.UpdateJobStatus(authtoken, agentId, "updateUserAddTime", postDataJObject);
                                             }
@@ -455,44 +455,44 @@ namespace AgentLibrary.utils
 
                                         if (userScheduleTime != null)
                                         {
-                                            AgentLibrary.ApplicationData.AgentDetails.UserAddScheduleInterval = userScheduleTime;
+                                            AgentDetails.UserAddScheduleInterval = userScheduleTime;
                                         }
                                         if (listenerTimeout != null)
                                         {
-                                            AgentLibrary.ApplicationData.AgentDetails.ListenerTimeout = listenerTimeout.ToString();
+                                            AgentDetails.ListenerTimeout = listenerTimeout.ToString();
                                         }
                                         if (includeDisabledAccounts != null)
                                         {
-                                            AgentLibrary.ApplicationData.AgentDetails.FetchDisabledAccount = bool.Parse(includeDisabledAccounts);
+                                            AgentDetails.FetchDisabledAccount = bool.Parse(includeDisabledAccounts);
                                         }
                                         if (jobScheduleTime != null)
                                         {
-                                            AgentLibrary.ApplicationData.AgentDetails.ScheduleInterval = jobScheduleTime.ToString();
+                                            AgentDetails.ScheduleInterval = jobScheduleTime.ToString();
                                         }
 
                                         if (accountFilter != null)
                                         {
-                                            AgentLibrary.ApplicationData.AgentDetails.AccountFilter = accountFilter;
+                                            AgentDetails.AccountFilter = accountFilter;
                                         }
 
                                         if (TrustedCertificate != null)
                                         {
                                             try
                                             {
-                                                if (!string.IsNullOrEmpty(RequestCallManager.GetRequest(AgentLibrary.ApplicationData.ServerData.BaseUri, "")))
+                                                if (!string.IsNullOrEmpty(RequestCallManager.GetRequest(ServerData.BaseUri, "")))
                                                 {
-                                                    AgentLibrary.ApplicationData.AgentDetails.TrustedCertificate =
+                                                    AgentDetails.TrustedCertificate =
                                                         TrustedCertificate;
-                                                    AgentLibrary.ApplicationData.AgentDetails.isTrustedCert =
+                                                    AgentDetails.isTrustedCert =
                                                         TrustedCertificate.Equals("yes");
                                                     bool sslCertificateStatus =
                                                         AgentLibrary.utils.MEAgent.MEAgentDataTransferUtil
                                                             .SetAppServerHTTPConfigurationsInvoker(null, null,
-                                                                !AgentLibrary.ApplicationData.AgentDetails.isTrustedCert);
+                                                                !AgentDetails.isTrustedCert);
                                                     LogUtil.Log(LogUtil.LOGLEVELINFO,
                                                         string.Format(
                                                             "Trusted Certificate validation set to {0} in MEAgent. Result - {1}",
-                                                            AgentLibrary.ApplicationData.AgentDetails.isTrustedCert, sslCertificateStatus));
+                                                            AgentDetails.isTrustedCert, sslCertificateStatus));
                                                 }
                                             }
                                             catch (Exception ex)
@@ -531,27 +531,27 @@ namespace AgentLibrary.utils
                                         {
                                             CALSALORManager.installCALSALORAgent(authtoken);
                                         }
-                                        AgentLibrary.ApplicationData.Features.isCertificateModuleEnabled = isCertificateModuleEnabled.Value;
+                                        Features.isCertificateModuleEnabled = isCertificateModuleEnabled.Value;
                                     }
                                     if (isZeroTrustEnabled.HasValue)
                                     {
-                                        AgentLibrary.ApplicationData.Features.isZTEnabled = isZeroTrustEnabled.Value;
+                                        Features.isZTEnabled = isZeroTrustEnabled.Value;
                                     }
                                     if (isPasswordResetEnabled.HasValue)
                                     {
-                                        AgentLibrary.ApplicationData.Features.isPasswordResetenabled = isPasswordResetEnabled.Value;
+                                        Features.isPasswordResetenabled = isPasswordResetEnabled.Value;
                                     }
                                     if (isSSPEEnabled.HasValue)
                                     {
-                                        AgentLibrary.ApplicationData.Features.isSSPEEnabled = isSSPEEnabled.Value;
+                                        Features.isSSPEEnabled = isSSPEEnabled.Value;
                                     }
                                     if (isSensorAgentEnabled.HasValue)
                                     {
-                                        AgentLibrary.ApplicationData.Features.isSensorAgentEnabled = isSensorAgentEnabled.Value;
+                                        Features.isSensorAgentEnabled = isSensorAgentEnabled.Value;
                                     }
                                     if (isSensorSilentModeEnabled.HasValue)
                                     {
-                                        AgentLibrary.ApplicationData.Features.isSensorKeyLoggingEnabled = isSensorSilentModeEnabled.Value;
+                                        Features.isSensorKeyLoggingEnabled = isSensorSilentModeEnabled.Value;
                                     }
                                     bool isRegistrySaved = RegistryUtils.saveFeatureDataInRegistry();
                                     LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Update feature data in registry - status : {0}", isRegistrySaved));
@@ -561,7 +561,7 @@ namespace AgentLibrary.utils
                                     break;
 
                                 case "SELF_DESTRUCT":
-                                    string dir_path = AgentLibrary.ApplicationData.InstallationData.InstallationPath ?? "";
+                                    string dir_path = InstallationData.InstallationPath ?? "";
                                     Process process = new Process
                                     {
                                         StartInfo = new ProcessStartInfo
@@ -668,7 +668,7 @@ namespace AgentLibrary.utils
             try
             {
                 PrincipalContext context = new PrincipalContext(ContextType.Machine, null);
-                if ("WindowsDomain".Equals(AgentLibrary.ApplicationData.AgentDetails.OSType)){
+                if ("WindowsDomain".Equals(AgentDetails.OSType)){
                     context = new PrincipalContext(ContextType.Domain, Environment.UserDomainName);
                     isVerified = context.ValidateCredentials(accountName, password);
                 }else{
@@ -985,7 +985,7 @@ namespace AgentLibrary.utils
 
         public static void ExecuteAndUpdateZeroTrustValues(JObject details, String authtoken)
         {
-            if (AgentLibrary.ApplicationData.Features.isZTEnabled)
+            if (Features.isZTEnabled)
             {
                 if (details.ContainsKey("QUERYJSON"))
                 {
@@ -994,7 +994,7 @@ namespace AgentLibrary.utils
 
                     if (queryJson != null && (queryJson.Count != 0) && !AgentDetails.OsQueryUpdateTime.Equals(refreshTime))
                     {
-                        System.IO.File.WriteAllText(AppData.AgentZTQueryJsonFilePath, queryJson.ToString());
+                        File.WriteAllText(AppData.AgentZTQueryJsonFilePath, queryJson.ToString());
                         LogUtil.Log(LogUtil.LOGLEVELDEBUG, "QUERYJSON updated in the custom-query.json file.");
                     }
                     else

@@ -57,7 +57,7 @@ namespace AgentLibrary.utils.MEAgent
         [DllImport("kernel32.dll")]
         static extern void ZeroMemory(IntPtr dest, int size);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32.dll", SetLastError = true)]
         static extern IntPtr LoadLibrary(string dllToLoad);
 
         /// <summary>
