@@ -10,18 +10,17 @@ namespace CALSALORJobsLibrary
     public class IIS
     {
         /// <summary>
-        /// Lists the name of based on input site.
+        /// Lists the bindings of the named site.
         /// </summary>
-        /// <param name="command">The command.</param>
+        /// <param name="siteName">Name of the site.</param>
         /// <param name="machineName">Name of the machine.</param>
         /// <param name="filePath">The file path.</param>
         /// <returns></returns>
-        public string ListNameBasedIISSites(string command, string machineName, string filePath)
+        public string ListNameBasedIISSites(string siteName, string machineName, string filePath)
         {
             // Names shorter than two characters, including empty, mean the local machine. The name
             // is only used as the prefix of the certificate store path.
             machineName = machineName.Length < 2 ? Environment.MachineName : machineName;
-            string siteName = command;
             string finalOp = "";
             try
             {
@@ -112,7 +111,7 @@ namespace CALSALORJobsLibrary
                     op += "\t" + binding.CertificateStoreName + "\\" + thumbprint + "\t";
                     // A store failure here propagates out of listBinding, and both listings then
                     // replace the whole report with the error.
-                    var cert = getCertificateHashFromStore(machineName, binding.CertificateStoreName, thumbprint);
+                    var cert = getCertificateFromStore(machineName, binding.CertificateStoreName, thumbprint);
                     string friendlyName = cert != null ? new X509Certificate2(cert).FriendlyName : "NO_CERT_FOUND";
                     op += "\t" + friendlyName;
                 }
@@ -127,13 +126,13 @@ namespace CALSALORJobsLibrary
         }
 
         /// <summary>
-        /// Gets the certificate hash from store.
+        /// Gets the certificate from store.
         /// </summary>
         /// <param name="machineName">Name of the machine.</param>
         /// <param name="storeName">Name of the store.</param>
         /// <param name="thumbprint">The thumbprint.</param>
         /// <returns></returns>
-        private static X509Certificate getCertificateHashFromStore(string machineName, string storeName, string thumbprint)
+        private static X509Certificate getCertificateFromStore(string machineName, string storeName, string thumbprint)
         {
             try
             {
@@ -214,7 +213,7 @@ namespace CALSALORJobsLibrary
             Site site = serverManager.Sites[siteName];
             // A null lookup result (no match or several matches) makes this throw before any
             // binding is touched, so the site stays unchanged.
-            byte[] certHash = getCertificateHashFromStore(machineName, storeName, thumbprint).GetCertHash();
+            byte[] certHash = getCertificateFromStore(machineName, storeName, thumbprint).GetCertHash();
 
             int bindingIndex = getBindingIndex(site, bindInfo);
             Log.DebugLogMessage(" Index::" + bindingIndex);
@@ -228,8 +227,8 @@ namespace CALSALORJobsLibrary
                 // True here makes addNewBind create an https binding with the certificate, so any
                 // binding string without ":80:" becomes https. For example, "*:443:host" gives
                 // https and "*:80:host" gives http.
-                bool isHTTP = !(bindInfo.Contains(":80:"));
-                if (addNewBind(serverManager, siteName, isHTTP, bindInfo, storeName, certHash, isSNIBinding))
+                bool isHttps = !(bindInfo.Contains(":80:"));
+                if (addNewBind(serverManager, siteName, isHttps, bindInfo, storeName, certHash, isSNIBinding))
                 {
                     Log.DebugLogMessage("Successfully added binding");
                     // The restart runs only for the exact value "-restart".
@@ -265,8 +264,8 @@ namespace CALSALORJobsLibrary
                 if (removeBind(serverManager, siteName, bindingIndex))
                 {
                     Log.DebugLogMessage("Removed successfully.Adding again");
-                    bool isHTTP = !(bindInfo.Contains(":80:"));
-                    if (addNewBind(serverManager, siteName, isHTTP, bindInfo, storeName, certHash, isSNIBinding))
+                    bool isHttps = !(bindInfo.Contains(":80:"));
+                    if (addNewBind(serverManager, siteName, isHttps, bindInfo, storeName, certHash, isSNIBinding))
                     {
                         if (restart != null && restart.Equals("-restart"))
                         {

@@ -59,7 +59,7 @@ namespace SelroRen
         /// Uses the servername and serverport passed in, not Config. The built request is also kept
         /// in installData.
         /// </summary>
-        public static string InstallAgent(string servername, int serverport, string installkey, string orgAgenyKey, string username, string installType, string AgentId)
+        public static string InstallAgent(string servername, int serverport, string installkey, string orgAgentKey, string username, string installType, string AgentId)
         {
             string machinename = GetFQDN();
             string caName = RegistryUtils.getCAServerName();
@@ -75,7 +75,7 @@ namespace SelroRen
                 {"scheduleInt", "60" },
                 {"installKey", installkey },
                 {"username", username },
-                {"orgKey", orgAgenyKey },
+                {"orgKey", orgAgentKey },
                 {"caName", caName }
             };
             // The uuid key is sent only when WMI gave a value. Otherwise Config.machineUuid keeps
