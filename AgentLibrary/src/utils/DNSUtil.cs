@@ -48,7 +48,7 @@ namespace AgentLibrary.utils
                 // Each address is reverse-resolved lazily. The search stops at the first name that
                 // passes IsValidFqdn, and a failed lookup yields null and moves on to the next
                 // address.
-                var ip = Dns.GetHostEntry(Dns.GetHostName()).AddressList
+                var fqdn = Dns.GetHostEntry(Dns.GetHostName()).AddressList
                     .Where(ip => ip.AddressFamily == AddressFamily.InterNetwork &&
                                  !IPAddress.IsLoopback(ip) &&
                                  !ip.ToString().StartsWith("169.254"))
@@ -64,7 +64,7 @@ namespace AgentLibrary.utils
                         }
                     })
                     .FirstOrDefault(name => IsValidFqdn(name));
-                return ip;
+                return fqdn;
             }
             catch
             {

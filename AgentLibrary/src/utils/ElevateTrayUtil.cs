@@ -73,16 +73,16 @@ namespace AgentLibrary.utils
             }
         }
 
-        public static void SendNotification(string notifiyUser, string message)
+        public static void SendNotification(string notifyUser, string message)
         {
             try
             {
-                LogUtil.Log(LogUtil.LOGLEVELINFO, "Notification send to user " + notifiyUser);
+                LogUtil.Log(LogUtil.LOGLEVELINFO, "Notification send to user " + notifyUser);
 
                 // The pipe name is per account, so only that user's listener receives the message.
                 // Connect waits at most 2000 ms. With no listener the exception is caught and
                 // logged, so a notification never fails the caller.
-                using (var pipeClient = new NamedPipeClientStream(".", "PAM360ElevateNotifyPipe@" + notifiyUser, PipeDirection.Out))
+                using (var pipeClient = new NamedPipeClientStream(".", "PAM360ElevateNotifyPipe@" + notifyUser, PipeDirection.Out))
                 {
                     // Wait and connect to the pipe
                     pipeClient.Connect(2000);
@@ -215,16 +215,16 @@ namespace AgentLibrary.utils
                     // pass never removes access the user held before this request.
                     if (userFromGroup == 1)
                     {
-                        int[] growthFactors = { 0, userFromGroup };
+                        int[] memberStatus = { 0, userFromGroup };
 
                         // A group listed twice makes Dictionary.Add throw, and the outer catch
                         // then stops processing the remaining groups.
-                        groupEscalation.Add(groupName, growthFactors.ToList());
+                        groupEscalation.Add(groupName, memberStatus.ToList());
                         result[1].Add(groupName);
 
                         continue;
                     }
-                    int[] growthFactor = { 0, userFromGroup };
+                    int[] groupStatus = { 0, userFromGroup };
 
                     try
                     {
@@ -236,14 +236,14 @@ namespace AgentLibrary.utils
                             string.IsNullOrEmpty(HostMachineDirectory.SchemaClassName) ||
                             string.Compare(HostMachineDirectory.SchemaClassName, "group", true, System.Globalization.CultureInfo.CurrentUICulture) != 0)
                         {
-                            growthFactor[0] = 0;
+                            groupStatus[0] = 0;
                             result[1].Add(groupName);
                         }
                         else
                         {
                             String userValue = String.Format((IFormatProvider)System.Globalization.CultureInfo.CurrentUICulture, "WinNT://{0}/{1},user", domain, userName);
 
-                            growthFactor[0] = 1;
+                            groupStatus[0] = 1;
 
                             // This is recorded before the add, so a membership that cannot be
                             // recorded, and so never removed, is not added. An add that fails
@@ -258,7 +258,7 @@ namespace AgentLibrary.utils
                     }
                     catch (Exception e)
                     {
-                        growthFactor[0] = 0;
+                        groupStatus[0] = 0;
                         result[1].Add(groupName);
                         LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("[Exception :] {0} /[groupName :] {1}", e.Message, groupName));
                     }
@@ -270,7 +270,7 @@ namespace AgentLibrary.utils
                         }
                     }
 
-                    groupEscalation.Add(groupName, growthFactor.ToList());
+                    groupEscalation.Add(groupName, groupStatus.ToList());
                 }
             }
             catch (Exception e)
@@ -347,10 +347,10 @@ namespace AgentLibrary.utils
             Dictionary<string, List<string[]>> listToRemoveUsers = SqlLiteUtil.getListToAuditOrDeleteDelegateUsers(false);
             foreach(var user in listToRemoveUsers.Keys)
             {
-                foreach (var groupName in listToRemoveUsers[user])
+                foreach (var groupRow in listToRemoveUsers[user])
                 {
-                    string[] withoutGroupname = user.Split('\\');
-                    revertUserFromGroup(withoutGroupname[0], withoutGroupname[1], groupName[0]);
+                    string[] domainAndUser = user.Split('\\');
+                    revertUserFromGroup(domainAndUser[0], domainAndUser[1], groupRow[0]);
                 }
                 SendNotification(user, "Elevated account privilege has been revoked.");
             }
@@ -360,22 +360,22 @@ namespace AgentLibrary.utils
             {
                 JArray groups = new JArray();
                 JArray errorGroups = new JArray();
-                string listnerTimeout = "";
-                foreach (var groupName in eligibleUsers[user])
+                string listenerTimeout = "";
+                foreach (var groupRow in eligibleUsers[user])
                 {
-                    // The row layout is group, listener timeout, status. Status "1" is what
-                    // revertUserFromGroup writes after a successful removal; any other value goes
-                    // to ErrorGrps.
-                    if (groupName[2] == "1")
+                    // The row layout is group, expiry time, status; the report names the time
+                    // listenerTimeout. Status "1" is what revertUserFromGroup writes after a
+                    // successful removal; any other value goes to ErrorGrps.
+                    if (groupRow[2] == "1")
                     {
-                        groups.Add(groupName[0]);
+                        groups.Add(groupRow[0]);
                         // This keeps the timeout of the last successful row and stays empty when
                         // no group succeeded.
-                        listnerTimeout = groupName[1];
+                        listenerTimeout = groupRow[1];
                     }
                     else
                     {
-                        errorGroups.Add(groupName[0]);
+                        errorGroups.Add(groupRow[0]);
                     }
 
                 }
@@ -383,7 +383,7 @@ namespace AgentLibrary.utils
                 obj["ACCOUNTNAME"] = user;
                 obj["SuccessGrps"] = groups;
                 obj["ErrorGrps"] = errorGroups;
-                obj["listenerTimeout"] = listnerTimeout;
+                obj["listenerTimeout"] = listenerTimeout;
 
                 // Rows are deleted only when the server accepts the report, so a failed send is
                 // retried on the next run.

@@ -56,11 +56,11 @@ namespace AgentLibrary.utils
                 if (serverDetailsKey != null)
                 {
                     //Setting temporarykey as value
-                    byte[] temperorykeybyte = Encoding.Unicode.GetBytes(temporarykey);
-                    serverDetailsKey.SetValue("AGENT_VALUE1", temperorykeybyte, RegistryValueKind.Binary);
+                    byte[] temporaryKeyBytes = Encoding.Unicode.GetBytes(temporarykey);
+                    serverDetailsKey.SetValue("AGENT_VALUE1", temporaryKeyBytes, RegistryValueKind.Binary);
 
                     //setting authtoken as value
-                    byte[] encryptedAuthtoken = SecurityUtils.EncryptStringToBytes_Aes(authtokenValue, temperorykeybyte);
+                    byte[] encryptedAuthtoken = SecurityUtils.EncryptStringToBytes_Aes(authtokenValue, temporaryKeyBytes);
                     serverDetailsKey.SetValue("AGENT_VALUE2", encryptedAuthtoken, RegistryValueKind.Binary);
 
                     LogUtil.Log(LogUtil.LOGLEVELINFO, "Successfully added the values in the registry.");
@@ -177,11 +177,11 @@ namespace AgentLibrary.utils
                 if (serverDetailsKey != null)
                 {
                     //Setting temporarykey as value
-                    byte[] temperorykeybyte = Encoding.Unicode.GetBytes(temporarykey);
-                    serverDetailsKey.SetValue("AGENT_VALUE1", temperorykeybyte, RegistryValueKind.Binary);
+                    byte[] temporaryKeyBytes = Encoding.Unicode.GetBytes(temporarykey);
+                    serverDetailsKey.SetValue("AGENT_VALUE1", temporaryKeyBytes, RegistryValueKind.Binary);
 
                     //setting authtoken as value
-                    byte[] encryptedAuthtoken = SecurityUtils.EncryptStringToBytes_Aes(authtokenValue, temperorykeybyte);
+                    byte[] encryptedAuthtoken = SecurityUtils.EncryptStringToBytes_Aes(authtokenValue, temporaryKeyBytes);
                     serverDetailsKey.SetValue("AGENT_VALUE2", encryptedAuthtoken, RegistryValueKind.Binary);
                     serverDetailsKey.SetValue("AGENTID", agentId);
                     serverDetailsKey.SetValue("RESOURCEID", resourceId);

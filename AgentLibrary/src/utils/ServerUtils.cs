@@ -271,7 +271,7 @@ namespace AgentLibrary.utils
         public static bool UpdateuserAddTime(string authtoken)
         {
 
-            bool isAccountAdded = false;
+            bool isUserAddTimeUpdated = false;
 
             try
             {
@@ -287,20 +287,20 @@ namespace AgentLibrary.utils
                 switch (responseFromServer.Trim())
                 {
                     case "AUTHENTICATION_FAILED":
-                        isAccountAdded = false;
+                        isUserAddTimeUpdated = false;
                         LogUtil.Log(LogUtil.LOGLEVELDEBUG, "UpdateUserAddTime failed due to AUTHENTICATION_FAILED.");
                         break;
                     case "":
-                        isAccountAdded = true;
+                        isUserAddTimeUpdated = true;
                         break;
                 }
-                return isAccountAdded;
+                return isUserAddTimeUpdated;
 
             }
             catch (Exception ex)
             {
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("An exception occured for UpdateUserAddTime : [{0}].", ex.Message));
-                return isAccountAdded;
+                return isUserAddTimeUpdated;
             }
         }
 

@@ -250,11 +250,11 @@ namespace AgentLibrary.utils
                                 string folderPath = AppData.ListenerPath;
 
                                 string downloadStatus = ServerUtils.DownloadPwdResetListener(agentId, accountName, _authtoken, listenerName, listenerId, preCommand, parameter, FILESIZE, folderPath);
-                                bool executelisterner = string.Equals("SUCCESS", downloadStatus);
+                                bool isDownloaded = string.Equals("SUCCESS", downloadStatus);
 
-                                bool updateStatus = ServerUtils.UpdateListenerDownloadStatusinServer(agentId, resId, accountName, listenerId, _authtoken, executelisterner, downloadStatus);
+                                bool updateStatus = ServerUtils.UpdateListenerDownloadStatusinServer(agentId, resId, accountName, listenerId, _authtoken, isDownloaded, downloadStatus);
 
-                                if(executelisterner && updateStatus)
+                                if(isDownloaded && updateStatus)
                                 {
                                     ExecuteListener(agentId, resId, accountName, listenerId, listenerName, preCommand, parameter, folderPath, true, _authtoken);
                                 }
@@ -392,10 +392,10 @@ namespace AgentLibrary.utils
                                         FILESIZE = (string)jobJson["fileSize"];
                                         string folderPath = AppData.ListenerPath;
                                         string downloadStatus = ServerUtils.DownloadPwdResetListener(resId, accountName, authtoken, listenerName, listenerId, preCommand, parameter, FILESIZE, folderPath);
-                                        bool executelisterner = string.Equals("SUCCESS", downloadStatus);
-                                        bool updateStatus = ServerUtils.UpdateListenerDownloadStatusinServer(resId, accountId, accountName, listenerId, authtoken, executelisterner, downloadStatus);
+                                        bool isDownloaded = string.Equals("SUCCESS", downloadStatus);
+                                        bool updateStatus = ServerUtils.UpdateListenerDownloadStatusinServer(resId, accountId, accountName, listenerId, authtoken, isDownloaded, downloadStatus);
 
-                                        if (executelisterner && updateStatus)
+                                        if (isDownloaded && updateStatus)
                                         {
                                             ExecuteListener(resId, accountId, accountName, listenerId, listenerName, preCommand, parameter, folderPath, true, authtoken);
                                         }
@@ -450,7 +450,7 @@ namespace AgentLibrary.utils
                                         var listenerTimeout = (string)data["listenerTimeout"];
                                         var includeDisabledAccounts = (string)data["includeDisabledAccounts"];
                                         var jobScheduleTime = (string)data["jobScheduleInterval"];
-                                        var TrustedCertificate = (string)data["sslCertificateEnabled"] == null ? null : "true" == (string)data["sslCertificateEnabled"] ? "yes" : "no";
+                                        var trustedCertificate = (string)data["sslCertificateEnabled"] == null ? null : "true" == (string)data["sslCertificateEnabled"] ? "yes" : "no";
                                         var accountFilter = (string)data["accountFilter"];
 
                                         if (userScheduleTime != null)
@@ -475,16 +475,16 @@ namespace AgentLibrary.utils
                                             AgentDetails.AccountFilter = accountFilter;
                                         }
 
-                                        if (TrustedCertificate != null)
+                                        if (trustedCertificate != null)
                                         {
                                             try
                                             {
                                                 if (!string.IsNullOrEmpty(RequestCallManager.GetRequest(ServerData.BaseUri, "")))
                                                 {
                                                     AgentDetails.TrustedCertificate =
-                                                        TrustedCertificate;
+                                                        trustedCertificate;
                                                     AgentDetails.isTrustedCert =
-                                                        TrustedCertificate.Equals("yes");
+                                                        trustedCertificate.Equals("yes");
                                                     bool sslCertificateStatus =
                                                         AgentLibrary.utils.MEAgent.MEAgentDataTransferUtil
                                                             .SetAppServerHTTPConfigurationsInvoker(null, null,
@@ -497,7 +497,7 @@ namespace AgentLibrary.utils
                                             }
                                             catch (Exception ex)
                                             {
-                                                LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Failed to update Trusted Certificate to {0}\n Exception: {1}", TrustedCertificate, ex));
+                                                LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Failed to update Trusted Certificate to {0}\n Exception: {1}", trustedCertificate, ex));
                                             }
                                         }
                                        
@@ -523,7 +523,7 @@ namespace AgentLibrary.utils
                                     var isSSPEEnabled = (bool?)featureData["isSspeEnabled"];
                                     
                                      var isSensorAgentEnabled = (bool?)featureData["isSensorAgentEnabled"];
-                                    var isSensorSilentModeEnabled = (bool?)featureData["isSensorKeyLoggingEnabled"];
+                                    var isSensorKeyLoggingEnabled = (bool?)featureData["isSensorKeyLoggingEnabled"];
                                     
                                     if (isCertificateModuleEnabled.HasValue)
                                     {
@@ -549,9 +549,9 @@ namespace AgentLibrary.utils
                                     {
                                         Features.isSensorAgentEnabled = isSensorAgentEnabled.Value;
                                     }
-                                    if (isSensorSilentModeEnabled.HasValue)
+                                    if (isSensorKeyLoggingEnabled.HasValue)
                                     {
-                                        Features.isSensorKeyLoggingEnabled = isSensorSilentModeEnabled.Value;
+                                        Features.isSensorKeyLoggingEnabled = isSensorKeyLoggingEnabled.Value;
                                     }
                                     bool isRegistrySaved = RegistryUtils.saveFeatureDataInRegistry();
                                     LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Update feature data in registry - status : {0}", isRegistrySaved));
@@ -602,8 +602,8 @@ namespace AgentLibrary.utils
                                 case "ELEVATE":
                                     {
                                         string disassociationTime = (string)jobJson["disassociationTime"];
-                                        string AccountName = (string)jobJson["loginName"];
-                                        JArray[] arrGrpStatus = ElevateTrayUtil.elevateUserToLocalGroup(AccountName, disassociationTime);
+                                        string accountName = (string)jobJson["loginName"];
+                                        JArray[] arrGrpStatus = ElevateTrayUtil.elevateUserToLocalGroup(accountName, disassociationTime);
                                         postDataJObject = new JObject();
                                         postDataJObject.Add("ACCOUNTNAME", (string)jobJson["loginName"]);
                                         postDataJObject.Add("value", 1);
@@ -1062,9 +1062,9 @@ namespace AgentLibrary.utils
             try
             {
                 ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM win32_computersystemproduct");
-                foreach (ManagementObject wmi_HD in moSearcher.Get())
+                foreach (ManagementObject wmiObject in moSearcher.Get())
                 {
-                    uuidValue = (string)wmi_HD["UUID"];
+                    uuidValue = (string)wmiObject["UUID"];
                     return uuidValue;
                 }
             }
@@ -1081,9 +1081,9 @@ namespace AgentLibrary.utils
             try
             {
                 ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BIOS ");
-                foreach (ManagementObject wmi_HD in moSearcher.Get())
+                foreach (ManagementObject wmiObject in moSearcher.Get())
                 {
-                    serviceTag = (string)wmi_HD["SerialNumber"];
+                    serviceTag = (string)wmiObject["SerialNumber"];
                     return serviceTag;
                 }
                 moSearcher.Dispose();
@@ -1100,9 +1100,9 @@ namespace AgentLibrary.utils
             try
             {
                 ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("SELECT SoftwareElementID FROM Win32_BIOS ");
-                foreach (ManagementObject wmi_HD in moSearcher.Get())
+                foreach (ManagementObject wmiObject in moSearcher.Get())
                 {
-                    SoftwareElementId = (string)wmi_HD["SoftwareElementID"];
+                    SoftwareElementId = (string)wmiObject["SoftwareElementID"];
                     return SoftwareElementId;
                 }
                 moSearcher.Dispose();

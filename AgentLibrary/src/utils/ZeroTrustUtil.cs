@@ -166,7 +166,7 @@ namespace AgentLibrary.utils
             // The parent of the installation folder is passed as -zagent_path. For "C:\A\B" the
             // command becomes 0Agent.exe -zagent_path="C:\A\B\..".
             String path = Path.Combine(InstallationData.InstallationPath, "..");
-            String QueryLocationTemp = AppData.AgentZTQueryJsonFilePath;
+            String queryJsonFilePath = AppData.AgentZTQueryJsonFilePath;
             try
             {
                 KeyValuePair<bool, string> response = WindowsUtils.ExecuteCommand(ZERO_AGENT_COMMAND_WITH_PATH(path), InstallationData.InstallationPath, true);
@@ -207,9 +207,9 @@ namespace AgentLibrary.utils
                     if (queryResponse.ContainsKey("custom_query_answers"))
                     {
                         Dictionary<string, bool> conditionMap = new Dictionary<string, bool>();
-                        if (File.Exists(QueryLocationTemp))
+                        if (File.Exists(queryJsonFilePath))
                         {
-                            JArray queryjson = JArray.Parse(File.ReadAllText(QueryLocationTemp));
+                            JArray queryjson = JArray.Parse(File.ReadAllText(queryJsonFilePath));
 
                             foreach (JObject obj in queryjson)
                             {
@@ -241,15 +241,15 @@ namespace AgentLibrary.utils
                                     // missing, Trim throws and the outer catch returns the values
                                     // gathered so far.
                                     String query_count = (string)customQueryAnswers[queryKey][0]["count"];
-                                    bool queryZeroOr1 = false;
+                                    bool passesOnZero = false;
                                     // An answer key missing from the query file leaves this false,
                                     // so it is judged as a non-"zero" query.
-                                    conditionMap.TryGetValue(queryKey, out queryZeroOr1);
+                                    conditionMap.TryGetValue(queryKey, out passesOnZero);
 
                                     query_count = query_count.Trim();
                                     if (query_count != "")
                                     {
-                                        if (queryZeroOr1 == true)
+                                        if (passesOnZero == true)
                                         {
                                             if (query_count == "0" || query_count.Equals("0"))
                                             {

@@ -48,24 +48,24 @@ namespace AgentInstaller.Utils
         /// </summary>
         public static void InvokeCALSALORComponent()
         {
-            Assembly assem2;
+            Assembly jobsLibraryAssembly;
             
             LogUtil.Log(LogUtil.LOGLEVELINFO, CALSALORFilesDir + @"\CALSALORJobsLibrary.dll");
-            assem2 = Assembly.LoadFrom(CALSALORFilesDir + @"\CALSALORJobsLibrary.dll");
-            MethodInfo mi = assem2.GetType("CALSALORJobsLibrary.JobHandler").GetMethod("CALSALORStart",
+            jobsLibraryAssembly = Assembly.LoadFrom(CALSALORFilesDir + @"\CALSALORJobsLibrary.dll");
+            MethodInfo calsalorStart = jobsLibraryAssembly.GetType("CALSALORJobsLibrary.JobHandler").GetMethod("CALSALORStart",
                     new Type[] { typeof(JObject), typeof(string) });
 
-            JObject noderesponse = AgentDetails.CALSALORData;
-            if (noderesponse == null)
+            JObject calsalorData = AgentDetails.CALSALORData;
+            if (calsalorData == null)
             {
                 constructCALSALORAgentData();
-                noderesponse = AgentDetails.CALSALORData;
+                calsalorData = AgentDetails.CALSALORData;
             }
-            LogUtil.Log(LogUtil.LOGLEVELDEBUG, noderesponse.ToString());
+            LogUtil.Log(LogUtil.LOGLEVELDEBUG, calsalorData.ToString());
             // The log path is relative to the bin directory, so it lands in the sibling logs
             // folder.
-            object[] args = new object[] { noderesponse, CALSALORFilesDir + @"\..\logs\CALSALORLog.txt" };
-            mi.Invoke(null, args);
+            object[] args = new object[] { calsalorData, CALSALORFilesDir + @"\..\logs\CALSALORLog.txt" };
+            calsalorStart.Invoke(null, args);
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace AgentInstaller.Utils
         /// </summary>
         public static void constructCALSALORAgentData()
         {
-            JObject kmpdata = new JObject{
+            JObject calsalorData = new JObject{
                     { "UserName", AgentDetails.UserName },
                     { "OrgAgentKey", AgentDetails.OrgAgentKey },
                     { "ServerName", AgentDetails.ServerName },
@@ -89,8 +89,8 @@ namespace AgentInstaller.Utils
             string agentid = RegistryUtils.GetValueFromRegistry("AGENTID");
             KeyValuePair<bool, string> response = RegistryUtils.GetAuthtokenFromRegistry();
             string auth = response.Value;
-            kmpdata.Add("authToken", auth);
-            AgentDetails.CALSALORData = kmpdata;
+            calsalorData.Add("authToken", auth);
+            AgentDetails.CALSALORData = calsalorData;
         }
 
     }

@@ -265,9 +265,9 @@ namespace AgentLibrary.utils.MEAgent
         /// <summary>
         /// Reads the configuration block stored in the last 8192 bytes of the installer file.
         /// </summary>
-        /// <param name="installerExeDir">The path to the installer file.</param>
+        /// <param name="installerExePath">The path to the installer file.</param>
         /// <returns>The trimmed text of the configuration block, or an empty string if the file could not be read.</returns> 
-        public static string GetConfFromPEHeader(string installerExeDir)
+        public static string GetConfFromPEHeader(string installerExePath)
         {
             // Reads the file as text from 8192 bytes before its end through to the end, line by
             // line.
@@ -278,8 +278,8 @@ namespace AgentLibrary.utils.MEAgent
             sb.Clear();
             try
             {
-                fs = new FileStream(installerExeDir, FileMode.Open, FileAccess.Read);
-                LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("GetJsonFromPEHeader : Installer exe file ==> {0}\n", installerExeDir));
+                fs = new FileStream(installerExePath, FileMode.Open, FileAccess.Read);
+                LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("GetJsonFromPEHeader : Installer exe file ==> {0}\n", installerExePath));
                 // A file shorter than 8192 bytes makes this seek throw IOException. That exception
                 // is caught, so the result is an empty string.
                 fs.Seek(-8192, SeekOrigin.End);
@@ -325,7 +325,7 @@ namespace AgentLibrary.utils.MEAgent
             // Example: {"meagent":{"configuration":{"samplekey":"sample value"}}} gives the line
             // samplekey=sample value. Each property prints as "samplekey": "sample value", is
             // split at its first colon, and then has its quotes stripped.
-            string yamlData = "";
+            string confLines = "";
             LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("ParseConfFromPEHeader : JSONData - {0}\n", json));
             try
             {
@@ -336,7 +336,7 @@ namespace AgentLibrary.utils.MEAgent
                 foreach (JToken conf in configuration)
                 {
                     string[] keyVal = conf.ToString().Split(new[] { ':' }, 2);
-                    yamlData += keyVal[0] + "=" + keyVal[1].TrimStart().TrimEnd() + "\n";
+                    confLines += keyVal[0] + "=" + keyVal[1].TrimStart().TrimEnd() + "\n";
                 }
             }
             catch (Exception ex)
@@ -345,7 +345,7 @@ namespace AgentLibrary.utils.MEAgent
             }
 
             // Every double quote is removed, from keys and values alike.
-            return yamlData.Replace("\"", "");
+            return confLines.Replace("\"", "");
         }
 
 
