@@ -143,8 +143,6 @@ namespace CALSALORJobsLibrary
                 // caller.
                 X509Store certStore = new X509Store(machineName + "\\" + storeName, StoreLocation.LocalMachine);
                 certStore.Open(OpenFlags.OpenExistingOnly);
-                Encoding enc = Encoding.ASCII;
-                byte[] certHash = enc.GetBytes(thumbprint);
                 X509CertificateCollection certCollection = certStore.Certificates.Find(
                     X509FindType.FindByThumbprint,
                     thumbprint, false);
@@ -237,12 +235,12 @@ namespace CALSALORJobsLibrary
                         try
                         {
                             Log.DebugLogMessage("Restarting site............" + site.Name);
-                            Boolean succReset = restartSite(serverManager, siteName);
+                            bool succReset = restartSite(serverManager, siteName);
                             Log.DebugLogMessage("KMPSTATUS:ADD_NEWBIND_SUCCESS_RESTARTED=" + bindInfo + "_SITENAME=" + siteName);
-                            return (succReset == true) ? 2 : 1;
+                            return succReset ? 2 : 1;
 
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             Log.DebugLogMessage("KMPSTATUS:ADD_NEWBIND_SUCCESS" + "=" + bindInfo + "_SITENAME=" + siteName);
                             return 1;
@@ -275,10 +273,10 @@ namespace CALSALORJobsLibrary
                                 bool succReset = restartSite(serverManager, siteName);
                                 Log.DebugLogMessage("KMPSTATUS:ADD_NEWBIND_SUCCESS_RESTARTED=" + bindInfo + "_SITENAME=" + siteName);
                                 // A failed restart returns the same code as no restart.
-                                return (succReset == true) ? 3 : 4;
+                                return succReset ? 3 : 4;
 
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 Log.DebugLogMessage("KMPSTATUS:ADD_NEWBIND_SUCCESS" + "=" + bindInfo + "_SITENAME=" + siteName);
                                 return 4;
@@ -392,7 +390,7 @@ namespace CALSALORJobsLibrary
                 // name. "*:443:host" splits into three parts with "host" third, giving 1. "*:443:"
                 // has an empty third part, giving 0.
                 var sslFlags = isSNI && !String.IsNullOrEmpty(fqdn) ? 1 : 0;
-                binding.SetAttributeValue("sslFlags", Convert.ToInt32(sslFlags));
+                binding.SetAttributeValue("sslFlags", sslFlags);
                 binding.BindingInformation = bindingInformation;
                 // Add the binding to the collection
                 site.Bindings.Add(binding);

@@ -221,9 +221,10 @@ namespace CALSALORJobsLibrary
             string jobName = jsonObject.jobName;
             Log.LogMessage("Starting to do job: " + jobName,true);
             string jobId = jsonObject.jobId;
-            string jobHandler = jsonObject.jobName;
             JobsLibrary job = new JobsLibrary();
-            string res = job.ExecuteJobs(jsonObject, Config.servername, Config.serverport, Config.username, Config.orgkey,Config.authToken);
+            // ExecuteJobs returns the path of the result file. An empty or null result means there
+            // is nothing to upload.
+            string fileToSend = job.ExecuteJobs(jsonObject, Config.servername, Config.serverport, Config.username, Config.orgkey,Config.authToken);
             string FQDN=GetFQDN();
             string caName=""; //Sub_ca or ca
             string caServername="";
@@ -239,28 +240,23 @@ namespace CALSALORJobsLibrary
                 else
                 {
                     caName=jsonObject.caName;
-                    caServername=jsonObject.caName;
                     string[] ss= caName.Split('\\');
                     caServername=ss[0];
                     caName=ss[1];
 
                 }
             }
-            Log.LogMessage("Res is:"+res,true);
-            
-            // ExecuteJobs returns the path of the result file. An empty or null result means there
-            // is nothing to upload.
-            string fileToSend = res;
+            Log.LogMessage("Res is:"+fileToSend,true);
 
             Log.LogMessage("FileName to send"+fileToSend,true);
             
             Dictionary<string, string> postparams = new Dictionary<string, string>()
                 {
-                    { "jobType", jobHandler },
+                    { "jobType", jobName },
                     { "agentname", FQDN},
                     {"authToken",Config.authToken},
                     { "jobId", jobId },
-                    { "jobName", jobHandler},
+                    { "jobName", jobName},
                     { "caName", caName},
                     { "caServerName", caServername},
                     {"agentId",Config.agentId}
