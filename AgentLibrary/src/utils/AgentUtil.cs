@@ -109,7 +109,7 @@ namespace AgentLibrary.utils
                                 {
                                     AgentDetails.isTrustedCert = true;
                                 }
-                                LogUtil.Log(LogUtil.LOGLEVELDEBUG, "The agent.conf prop TrustedCert loaded " + AgentDetails.isTrustedCert.ToString());
+                                LogUtil.Log(LogUtil.LOGLEVELDEBUG, "The agent.conf prop TrustedCert loaded " + AgentDetails.isTrustedCert);
                                 break;
                             case "agentId":
                                 AgentDetails.AgentID = data[1];

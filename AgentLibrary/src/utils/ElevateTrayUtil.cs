@@ -35,7 +35,6 @@ namespace AgentLibrary.utils
 
             try
             {
-                var userName = Environment.UserName;
                 PmpSdk.PMPResponse elevateJobResponse = ServerUtilsWithJSONResponse.GetElevateUserResponse(authToken, AgentDetails.AgentID, ticketId, machineName, currentLoggedInUserName);
                 if (elevateJobResponse == null)
                     return "Unable to connect to the PAM360 server";
@@ -188,8 +187,6 @@ namespace AgentLibrary.utils
 
             try
             {
-                string localHost = Dns.GetHostName();
-
                 // Non-numeric text throws here, and the outer catch then leaves both result arrays
                 // empty.
                 int timeout = int.Parse(timestr);
@@ -241,7 +238,7 @@ namespace AgentLibrary.utils
                         }
                         else
                         {
-                            String userValue = String.Format((IFormatProvider)System.Globalization.CultureInfo.CurrentUICulture, "WinNT://{0}/{1},user", domain, userName);
+                            String userValue = String.Format(System.Globalization.CultureInfo.CurrentUICulture, "WinNT://{0}/{1},user", domain, userName);
 
                             groupStatus[0] = 1;
 
@@ -306,7 +303,7 @@ namespace AgentLibrary.utils
                     return;
                 }
 
-                String userValue = String.Format((IFormatProvider)System.Globalization.CultureInfo.CurrentUICulture, "WinNT://{0}/{1},user", domain, userName);
+                String userValue = String.Format(System.Globalization.CultureInfo.CurrentUICulture, "WinNT://{0}/{1},user", domain, userName);
 
                 HostMachineDirectory.Invoke("Remove", new object[] { userValue });
                 HostMachineDirectory.CommitChanges();

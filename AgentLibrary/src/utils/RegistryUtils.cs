@@ -47,10 +47,10 @@ namespace AgentLibrary.utils
                 }
                 // The key is opened writable first and created only when missing, so values
                 // already there are kept unless overwritten below.
-                serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                serverDetailsKey = Registry.ClassesRoot.OpenSubKey(registryPath, true);
                 if (serverDetailsKey == null)
                 {
-                    serverDetailsKey = Registry.ClassesRoot.CreateSubKey(String.Format("{0}", registryPath));
+                    serverDetailsKey = Registry.ClassesRoot.CreateSubKey(registryPath);
                 }
 
                 if (serverDetailsKey != null)
@@ -147,8 +147,8 @@ namespace AgentLibrary.utils
                 InstallationData.TemporaryTokenStore = authtokenValue; 
                 AgentUtil.SaveAgentDetailsinConfFile();
                 // AUTHTOKEN is removed before the response is logged so the token never reaches
-                // the debug log. It must stay after the read at 113, which takes the only copy
-                // from the response.
+                // the debug log. It must stay after the read of AUTHTOKEN above, which takes the
+                // only copy from the response.
                 registerDeviceResponse.Remove("AUTHTOKEN");
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, registerDeviceResponse.ToString());
 
@@ -164,10 +164,10 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                serverDetailsKey = Registry.ClassesRoot.OpenSubKey(registryPath, true);
                 if (serverDetailsKey == null)
                 {
-                    serverDetailsKey = Registry.ClassesRoot.CreateSubKey(String.Format("{0}", registryPath));
+                    serverDetailsKey = Registry.ClassesRoot.CreateSubKey(registryPath);
                 }
                 // SetRegistryKeyPermissions runs before the null check below, so a key that could
                 // neither be opened nor created throws ArgumentNullException there, and the catch
@@ -235,7 +235,7 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(registryPath, true);
                 if (serverDetailsKey != null)
                 {
                     bool output = Convert.ToBoolean(serverDetailsKey.GetValue(registryKey));
@@ -283,10 +283,10 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                serverDetailsKey = Registry.ClassesRoot.OpenSubKey(registryPath, true);
                 if (serverDetailsKey == null)
                 {
-                    serverDetailsKey = Registry.ClassesRoot.CreateSubKey(String.Format("{0}", registryPath));
+                    serverDetailsKey = Registry.ClassesRoot.CreateSubKey(registryPath);
                 }
                 // The path is written only when known. A null value would make SetValue throw.
                 if (serverDetailsKey != null && InstallationData.InstallationPath != null)
@@ -315,7 +315,7 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                using RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                using RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(registryPath, true);
                 if (serverDetailsKey != null && serverDetailsKey.GetValue("path") != null)
                 {
                     InstallationData.InstallationPath = (string)serverDetailsKey.GetValue("path");
@@ -334,12 +334,8 @@ namespace AgentLibrary.utils
             }
             if (InstallationData.InstallationPath == null)
             {
-                if (InstallationData.InstallationPath == null)
-                {
-                    InstallationData.InstallationPath = System.IO.Directory.GetCurrentDirectory();
-                    LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("Installation Path Updated : {0}", InstallationData.InstallationPath));
-                }
                 InstallationData.InstallationPath = System.IO.Directory.GetCurrentDirectory();
+                LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("Installation Path Updated : {0}", InstallationData.InstallationPath));
             }
         }
         public static KeyValuePair<bool, string> GetAuthtokenFromRegistry()
@@ -352,7 +348,7 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(registryPath, true);
 
                 if (serverDetailsKey != null)
                 {
@@ -402,7 +398,7 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                using RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                using RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(registryPath, true);
 
                 if (serverDetailsKey != null)
                 {
@@ -431,10 +427,10 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                serverDetailsKey = Registry.ClassesRoot.OpenSubKey(registryPath, true);
                 if (serverDetailsKey == null)
                 {
-                    serverDetailsKey = Registry.ClassesRoot.CreateSubKey(String.Format("{0}", registryPath));
+                    serverDetailsKey = Registry.ClassesRoot.CreateSubKey(registryPath);
                 }
                 if (serverDetailsKey != null)
                 {
@@ -549,7 +545,7 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                using RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath), true);
+                using RegistryKey serverDetailsKey = Registry.ClassesRoot.OpenSubKey(registryPath, true);
 
                 if (serverDetailsKey != null)
                 {
@@ -577,10 +573,10 @@ namespace AgentLibrary.utils
                 {
                     registryPath = AppData.RegistryPath.Substring(AppData.RegistryPath.IndexOf("\\") + 1);
                 }
-                serverDetailsKey = Registry.ClassesRoot.OpenSubKey(String.Format("{0}", registryPath),true);
+                serverDetailsKey = Registry.ClassesRoot.OpenSubKey(registryPath,true);
                 if (serverDetailsKey == null)
                 {
-                    serverDetailsKey = Registry.ClassesRoot.CreateSubKey(String.Format("{0}", registryPath));
+                    serverDetailsKey = Registry.ClassesRoot.CreateSubKey(registryPath);
                 }
 
                 if (serverDetailsKey != null)

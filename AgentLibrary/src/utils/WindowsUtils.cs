@@ -459,7 +459,7 @@ namespace AgentLibrary.utils
                                         }
                                         if (listenerTimeout != null)
                                         {
-                                            AgentDetails.ListenerTimeout = listenerTimeout.ToString();
+                                            AgentDetails.ListenerTimeout = listenerTimeout;
                                         }
                                         if (includeDisabledAccounts != null)
                                         {
@@ -467,7 +467,7 @@ namespace AgentLibrary.utils
                                         }
                                         if (jobScheduleTime != null)
                                         {
-                                            AgentDetails.ScheduleInterval = jobScheduleTime.ToString();
+                                            AgentDetails.ScheduleInterval = jobScheduleTime;
                                         }
 
                                         if (accountFilter != null)
@@ -527,7 +527,7 @@ namespace AgentLibrary.utils
                                     
                                     if (isCertificateModuleEnabled.HasValue)
                                     {
-                                        if (isCertificateModuleEnabled.Value.Equals(true))
+                                        if (isCertificateModuleEnabled.Value)
                                         {
                                             CALSALORManager.installCALSALORAgent(authtoken);
                                         }
@@ -839,7 +839,6 @@ namespace AgentLibrary.utils
             bool status = false;
             folderPath = AppData.ListenerPath;
             String fullFilePath = Path.Combine(folderPath, listenerName);
-            string ps = folderPath;
             string fileName = "cmd.exe";
             
             if (listenerParams.Contains(";"))
@@ -903,7 +902,7 @@ namespace AgentLibrary.utils
                     {
                         LogUtil.Log(LogUtil.LOGLEVELINFO, AppData.ListenerLogFilePath, "Going to execute listener script ");
                         LogUtil.Log(LogUtil.LOGLEVELDEBUG, AppData.ListenerLogFilePath, "Going to execute listener script " + listenerName);
-                        errorMsg = ExecuteCommand(fileName, command, runasAdmin, ps);
+                        errorMsg = ExecuteCommand(fileName, command, runasAdmin, folderPath);
                         status = string.IsNullOrEmpty(errorMsg);
                     }
                 }

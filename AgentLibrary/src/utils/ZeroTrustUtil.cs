@@ -249,9 +249,9 @@ namespace AgentLibrary.utils
                                     query_count = query_count.Trim();
                                     if (query_count != "")
                                     {
-                                        if (passesOnZero == true)
+                                        if (passesOnZero)
                                         {
-                                            if (query_count == "0" || query_count.Equals("0"))
+                                            if (query_count == "0")
                                             {
                                                 // A key that is not among q1.10.1 to q1.10.10 is
                                                 // added to the result rather than ignored.

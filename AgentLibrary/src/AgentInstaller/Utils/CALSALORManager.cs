@@ -35,7 +35,7 @@ namespace AgentInstaller.Utils
                 calsalorInstaller.Invoke(null, args);
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Failed to install kmpagent");
                 return false;
@@ -48,10 +48,8 @@ namespace AgentInstaller.Utils
         /// </summary>
         public static void InvokeCALSALORComponent()
         {
-            Assembly jobsLibraryAssembly;
-            
             LogUtil.Log(LogUtil.LOGLEVELINFO, CALSALORFilesDir + @"\CALSALORJobsLibrary.dll");
-            jobsLibraryAssembly = Assembly.LoadFrom(CALSALORFilesDir + @"\CALSALORJobsLibrary.dll");
+            Assembly jobsLibraryAssembly = Assembly.LoadFrom(CALSALORFilesDir + @"\CALSALORJobsLibrary.dll");
             MethodInfo calsalorStart = jobsLibraryAssembly.GetType("CALSALORJobsLibrary.JobHandler").GetMethod("CALSALORStart",
                     new Type[] { typeof(JObject), typeof(string) });
 
@@ -86,10 +84,7 @@ namespace AgentInstaller.Utils
                     { "isAddedasComponent", true },
                     { "AgentId", AgentDetails.AgentID }
                 };
-            string agentid = RegistryUtils.GetValueFromRegistry("AGENTID");
-            KeyValuePair<bool, string> response = RegistryUtils.GetAuthtokenFromRegistry();
-            string auth = response.Value;
-            calsalorData.Add("authToken", auth);
+            calsalorData.Add("authToken", RegistryUtils.GetAuthtokenFromRegistry().Value);
             AgentDetails.CALSALORData = calsalorData;
         }
 

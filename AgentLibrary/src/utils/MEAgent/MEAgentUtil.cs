@@ -275,7 +275,6 @@ namespace AgentLibrary.utils.MEAgent
             StringBuilder sb = new StringBuilder();
             string line = "";
             LogUtil.Log(LogUtil.LOGLEVELDEBUG, "@@@@@@@@@@ Inside GetJsonFromPEHeader method @@@@@@@@@@\n");
-            sb.Clear();
             try
             {
                 fs = new FileStream(installerExePath, FileMode.Open, FileAccess.Read);

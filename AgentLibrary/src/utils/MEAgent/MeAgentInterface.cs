@@ -121,8 +121,6 @@ namespace AgentLibrary.utils.MEAgent
 
             if ( GetMEAgentProperties(MEAgentInterfaceConstants.containerID, MEAgentInterfaceConstants.serverUUID, ref meagentProperties) == 0)
             {
-                string resid = Marshal.PtrToStringAnsi(meagentProperties.mea_res_id);
-                string ver = Marshal.PtrToStringAnsi(meagentProperties.mea_version);
                 returnVal=Marshal.PtrToStringAnsi(meagentProperties.mea_meuid);
             }
             else
