@@ -53,7 +53,7 @@ namespace AgentLibrary.ApplicationData
         /// <summary>
         /// Log Level. refer LogUtil Class for loglevels Logutil.loglevelinfo . . It is case senitive , do not change
         /// </summary>
-        public static int AgentLogLevel { get; set; } = 1;
+        public static int AgentLogLevel { get; set; } = utils.LogUtil.LOGLEVELINFO;
 
         /// <summary>
         /// to fetch disabled account or not

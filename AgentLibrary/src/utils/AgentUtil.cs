@@ -83,9 +83,9 @@ namespace AgentLibrary.utils
                                 AgentDetails.Version = data[1];
                                 break;
                             case "AgentLogLevel":
-                                // A non-numeric level falls back to 1 instead of aborting the
-                                // load.
-                                try { AgentDetails.AgentLogLevel = int.Parse(data[1]); } catch { AgentDetails.AgentLogLevel = 1; }
+                                // A non-numeric level falls back to the info level instead of
+                                // aborting the load.
+                                try { AgentDetails.AgentLogLevel = int.Parse(data[1]); } catch { AgentDetails.AgentLogLevel = LogUtil.LOGLEVELINFO; }
                                 break;
                             case "fetchDisabledAccount":
                                 // An unparseable value falls back to true.
