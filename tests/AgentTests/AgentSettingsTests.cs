@@ -11,7 +11,7 @@ using Xunit;
 namespace AgentTests
 {
     /// <summary>
-    /// Settings, the stored token and the local files of the agent (jobs 6, 7, 14, 15).
+    /// Settings, the stored token and the local files of the agent.
     /// </summary>
     [Collection("StandIn")]
     public class AgentSettingsTests

@@ -16,7 +16,7 @@ namespace AgentTests
 {
     /// <summary>
     /// The certificate component: its installer and settings, its cycle started as the agent starts it, and
-    /// its IIS jobs against the IIS stand-in (jobs 1 to 5 and 16).
+    /// its IIS jobs against the IIS stand-in.
     /// </summary>
     [Collection("StandIn")]
     public class ComponentTests

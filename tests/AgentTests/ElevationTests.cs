@@ -13,7 +13,7 @@ using Xunit;
 namespace AgentTests
 {
     /// <summary>
-    /// Elevation and its audit, the service-to-tray pipe and the companion agent's token (jobs 12, 13 and 15).
+    /// Elevation and its audit, the service-to-tray pipe and the companion agent's token.
     /// </summary>
     [Collection("StandIn")]
     public class ElevationTests

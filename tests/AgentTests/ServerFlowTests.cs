@@ -12,7 +12,7 @@ using Xunit;
 namespace AgentTests
 {
     /// <summary>
-    /// The agent's calls to the server stand-in: the JSON API, its jobs and the servlet flow (jobs 8 to 12).
+    /// The agent's calls to the server stand-in: the JSON API, its jobs and the servlet flow.
     /// </summary>
     [Collection("StandIn")]
     public class ServerFlowTests
