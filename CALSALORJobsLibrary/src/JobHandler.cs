@@ -240,9 +240,9 @@ namespace CALSALORJobsLibrary
                 else
                 {
                     caName=jsonObject.caName;
-                    string[] ss= caName.Split('\\');
-                    caServername=ss[0];
-                    caName=ss[1];
+                    string[] caNameParts= caName.Split('\\');
+                    caServername=caNameParts[0];
+                    caName=caNameParts[1];
 
                 }
             }

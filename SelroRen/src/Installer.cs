@@ -18,14 +18,14 @@ namespace SelroRen
 
         public static void loadConfiguration()
         {
-            string paths = AppDomain.CurrentDomain.BaseDirectory + "CALSALORData.json";
-            Log.LogMessage("JSONPath is" + paths,false);
-            string jsonText = File.ReadAllText(paths);
+            string jsonPath = AppDomain.CurrentDomain.BaseDirectory + "CALSALORData.json";
+            Log.LogMessage("JSONPath is" + jsonPath,false);
+            string jsonText = File.ReadAllText(jsonPath);
             // Leading whitespace is stripped and the file rewritten on disk before parsing,
             // because ReadAndStoreJson reads the file again rather than taking this text.
             jsonText = jsonText.TrimStart();
-            File.WriteAllText(paths, jsonText);
-            ReadAndStoreJson(paths);
+            File.WriteAllText(jsonPath, jsonText);
+            ReadAndStoreJson(jsonPath);
             Log.LogMessage("JSON Values Read",false);
         }
 
@@ -214,15 +214,15 @@ namespace SelroRen
 
             try
             {
-                string paths = AppDomain.CurrentDomain.BaseDirectory + "CALSALORData.json";
-                var root = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(paths));
+                string jsonPath = AppDomain.CurrentDomain.BaseDirectory + "CALSALORData.json";
+                var root = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(jsonPath));
                 // If meagent.configuration is missing or not an object, the file is left
                 // untouched, but the registry value is still written.
                 var config = root["meagent"]?["configuration"] as Newtonsoft.Json.Linq.JObject;
                 if (config != null)
                 {
                     config["CalsalorAgentId"] = calsalorAgentId;
-                    File.WriteAllText(paths, root.ToString(Formatting.Indented));
+                    File.WriteAllText(jsonPath, root.ToString(Formatting.Indented));
                 }
             }
             catch (Exception ex)
