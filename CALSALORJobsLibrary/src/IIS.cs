@@ -5,7 +5,6 @@ namespace CALSALORJobsLibrary
     using System;
     using System.IO;
     using System.Security.Cryptography.X509Certificates;
-    using System.Text;
 
     public class IIS
     {
